@@ -3,7 +3,6 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using DunGen;
 using DunGen.Tags;
-using GeneralModFixes.Core;
 using HarmonyLib;
 using UnityEngine;
 

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using GeneralModFixes.Fixes;
 
 namespace GeneralModFixes
 {
@@ -161,7 +162,7 @@ namespace GeneralModFixes
         public string Status = "waiting";
 
         protected void Skip(string why) { Status = "not needed (" + why + ")"; Active = false; }
-        protected void On(string what) { Status = "on" + (string.IsNullOrEmpty(what) ? "" : " (" + what + ")"); Active = true; }
+        protected void On(string what = null) { Status = "on" + (string.IsNullOrEmpty(what) ? "" : " (" + what + ")"); Active = true; }
 
         public void Failed(Exception e)
         {

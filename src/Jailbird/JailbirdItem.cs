@@ -492,7 +492,7 @@ namespace GeneralModFixes.Fixes.Jailbird
             }
             _user.playerBodyAnimator.SetTrigger("shovelHit");
             // Sends -1 when something was struck, otherwise the first wall's surface index.
-            JailbirdNet.Send(JailbirdNet.Ev.Hit, NetworkObjectId, struck ? -1 : surface);
+            JailbirdNet.Send(JailbirdNet.Ev.HitSound, NetworkObjectId, struck ? -1 : surface);
         }
 
         // ---- alt fire ----
@@ -565,7 +565,7 @@ namespace GeneralModFixes.Fixes.Jailbird
             // The look slow ends for the dash, but the speed taken at wind-up stays off until
             // Finish.
             JailbirdRework.LocalSlowLook = false;
-            JailbirdNet.Send(JailbirdNet.Ev.Dash, NetworkObjectId);
+            JailbirdNet.Send(JailbirdNet.Ev.DashStart, NetworkObjectId);
         }
 
         // Once the dash has struck, it takes no more hits and only drifts to a stop.
