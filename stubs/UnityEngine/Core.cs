@@ -45,7 +45,7 @@ namespace UnityEngine
 
         // Destroy takes effect at the end of the current frame (or after t seconds).
         public static void Destroy(Object obj, float t = 0f) { if (!(obj is null)) Frames.QueueDestroy(obj, t); }
-        public static void DestroyImmediate(Object obj) { if (!(obj is null) && !obj.destroyed) obj.DestroyNow(); }
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) { if (!(obj is null) && !obj.destroyed) obj.DestroyNow(); }
         internal virtual void DestroyNow() { destroyed = true; }
 
         public static void DontDestroyOnLoad(Object target)

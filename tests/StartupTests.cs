@@ -1,0 +1,53 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using GeneralModFixes;
+using Xunit;
+
+[Collection("game")]
+public class StartupTests
+{
+    private readonly Game _game;
+    public StartupTests(Game game) { _game = game; }
+
+    private static string Report(string log) => Regex.Match(log, @"Fixes:(\n  .*)+").Value;
+
+    [Fact]
+    public void EarlyPluginLoadsFirstAndEveryFixReportsOnceAfterTheFirstScene()
+    {
+        string log = _game.Log;
+        int early = log.IndexOf("Loading [Optional Fixes & Addons (early)");
+        int main = log.IndexOf("Loading [Optional Fixes & Addons 1.0.4]");
+        Assert.True(early >= 0 && main > early, log);
+
+        string config = File.ReadAllText(Path.Combine(_game.Root, "config", Plugin.Guid + ".cfg"));
+        foreach (Fix f in Plugin.Fixes)
+        {
+            Assert.Contains(f.Key + " = true", config);
+            Assert.Contains("## " + f.FullDescription.Split('\n')[0], config);
+        }
+
+        UnityEngine.SceneManagement.SceneManager.LoadScene("SampleSceneRelay");
+        UnityEngine.Frames.Step();
+        Assert.Single(Regex.Matches(_game.Log, "Fixes:"));
+        string report = Report(_game.Log);
+        Assert.Contains("Missing playermodel settings: on (watching mods as they load)", report);
+        foreach (Fix f in Plugin.Fixes)
+        {
+            Assert.Single(Regex.Matches(report, "\n  " + Regex.Escape(f.Title) + ": "));
+            Assert.NotEqual("waiting", f.Status);
+        }
+    }
+
+    [Fact]
+    public void ConfigSwitchesTurnEverythingOrOneFixOff()
+    {
+        string all = Report(Game.RunStart(Game.NewRoot(config: "[1. General]\nEnabled = false\n")));
+        Assert.Contains("Early fixes: turned off in the config", all);
+        Assert.Equal(Plugin.Fixes.Count, Regex.Matches(all, ": turned off in the config").Count - 1);
+
+        string one = Report(Game.RunStart(Game.NewRoot(config: "[2. Mod fixes]\nSCP3199MissingTag = false\n")));
+        Assert.Contains("SCP-3199 missing tag: turned off in the config", one);
+        Assert.Single(Regex.Matches(one, "turned off in the config"));
+    }
+}
