@@ -81,9 +81,9 @@ namespace UnityEngine
             return (T)map[original];
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object
         {
-            T copy = Instantiate(original, null);
+            T copy = Instantiate(original, parent);
             Transform t = (copy as GameObject)?.transform ?? (copy as Component).transform;
             t.position = position; t.rotation = rotation;
             return copy;
@@ -156,8 +156,10 @@ namespace UnityEngine
             this.name = name;
             sceneData = SceneManager.ActiveScene;
             All.Add(this);
-            transform = (Transform)Attach(typeof(Transform));
-            foreach (Type t in components) AddComponent(t);
+            // A Transform subclass in the list (such as RectTransform) is the object's transform.
+            Type transformType = components.FirstOrDefault(t => typeof(Transform).IsAssignableFrom(t)) ?? typeof(Transform);
+            transform = (Transform)Attach(transformType);
+            foreach (Type t in components) if (t != transformType) AddComponent(t);
         }
 
         internal static void CheckTag(string tag)
@@ -235,14 +237,23 @@ namespace UnityEngine
         public static GameObject FindGameObjectWithTag(string tag) { CheckTag(tag); return All.FirstOrDefault(g => g.activeInHierarchy && g._tag == tag); }
         public static GameObject[] FindGameObjectsWithTag(string tag) { CheckTag(tag); return All.Where(g => g.activeInHierarchy && g._tag == tag).ToArray(); }
 
+        internal bool dying;
+
         internal override void DestroyNow()
         {
+            if (dying) return;
+            dying = true;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component c in components.ToArray()) c.DestroyNow();
             transform.SetParent(null, true);
             All.Remove(this);
             destroyed = true;
         }
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
     public class Component : Object
@@ -269,7 +280,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Transform && !_gameObject.destroyed) { _gameObject.DestroyNow(); return; }
+            if (this is Transform && !_gameObject.dying) { _gameObject.DestroyNow(); return; }
             _gameObject.components.Remove(this);
             destroyed = true;
         }

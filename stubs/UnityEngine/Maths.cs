@@ -1,5 +1,6 @@
 // Stand-in for Unity's maths types (Vector2, Vector3, Quaternion, Mathf, Color), with their usual meaning.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -121,6 +122,7 @@ namespace UnityEngine
         public static int Abs(int i) => Math.Abs(i);
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
+        public static float Max(params float[] values) => values.Max();
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;

@@ -1,0 +1,530 @@
+// Stand-in for the game's managers: the round and the ship, the level, the HUD, the terminal,
+// the clock, sound, menus and the network session. Plain state and plain behaviour.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using GameNetcodeStuff;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+public class StartOfRound : NetworkBehaviour
+{
+    public static StartOfRound Instance;
+
+    public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
+    public GameObject[] allPlayerObjects = new GameObject[0];
+    public Transform[] playerSpawnPositions = new Transform[0];
+    public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
+    public AllItemsList allItemsList;
+    public FootstepSurface[] footstepSurfaces = new FootstepSurface[0];
+    public Transform elevatorTransform;
+    public Collider shipBounds;
+    public Collider shipInnerRoomBounds;
+    public Camera spectateCamera;
+    // Default (0), Room (8) and Colliders (11).
+    public int collidersAndRoomMaskAndDefault = (1 << 0) | (1 << 8) | (1 << 11);
+
+    public bool inShipPhase = true;
+    public bool shipHasLanded;
+    public bool shipIsLeaving;
+    public bool hangarDoorsClosed;
+    public bool allPlayersDead;
+    public int livingPlayers;
+    public float takeoffTime = 8f;
+
+    public void Awake()
+    {
+        Instance = this;
+    }
+
+    // The host's own player joins the lobby.
+    public void Start()
+    {
+        var net = NetworkManager.Singleton;
+        ulong me = net != null ? net.LocalClientId : 0ul;
+        if ((net == null || net.IsServer) && allPlayerScripts.Length > 0 && !ClientPlayerList.ContainsKey(me))
+        {
+            OnPlayerConnectedClientRpc(me, 0);
+        }
+    }
+
+    public void OnPlayerConnectedClientRpc(ulong clientId, int assignedPlayerObjectId)
+    {
+        if (assignedPlayerObjectId < 0 || assignedPlayerObjectId >= allPlayerScripts.Length)
+        {
+            return;
+        }
+        ClientPlayerList[clientId] = assignedPlayerObjectId;
+        var p = allPlayerScripts[assignedPlayerObjectId];
+        p.playerClientId = (ulong)assignedPlayerObjectId;
+        if (!p.isPlayerControlled || p.isPlayerDead)
+        {
+            livingPlayers++;
+        }
+        p.isPlayerControlled = true;
+        p.isPlayerDead = false;
+        p.health = 100;
+        if (assignedPlayerObjectId < playerSpawnPositions.Length && playerSpawnPositions[assignedPlayerObjectId] != null)
+        {
+            p.TeleportPlayer(playerSpawnPositions[assignedPlayerObjectId].position);
+        }
+        var net = NetworkManager.Singleton;
+        if (clientId == (net != null ? net.LocalClientId : 0ul) && GameNetworkManager.Instance != null)
+        {
+            GameNetworkManager.Instance.localPlayerController = p;
+        }
+    }
+
+    public void OnPlayerDC(int playerObjectNumber, ulong clientId)
+    {
+        ClientPlayerList.Remove(clientId);
+        if (playerObjectNumber < 0 || playerObjectNumber >= allPlayerScripts.Length)
+        {
+            return;
+        }
+        var p = allPlayerScripts[playerObjectNumber];
+        if (p.isPlayerControlled && !p.isPlayerDead)
+        {
+            livingPlayers = Mathf.Max(0, livingPlayers - 1);
+        }
+        p.isPlayerControlled = false;
+    }
+
+    // Lands on the moon at once: the level is generated and the ship is down.
+    public void StartGame()
+    {
+        if (!inShipPhase)
+        {
+            return;
+        }
+        inShipPhase = false;
+        shipIsLeaving = false;
+        allPlayersDead = false;
+        livingPlayers = allPlayerScripts.Count(p => p != null && p.isPlayerControlled && !p.isPlayerDead);
+        if (TimeOfDay.Instance != null)
+        {
+            TimeOfDay.Instance.currentDayTime = 0f;
+        }
+        if (RoundManager.Instance != null)
+        {
+            RoundManager.Instance.GenerateNewFloor();
+        }
+        OnShipLandedMiscEvents();
+    }
+
+    public void OnShipLandedMiscEvents()
+    {
+        shipHasLanded = true;
+    }
+
+    public void ShipLeaveAutomatically(bool leavingOnMidnight = false)
+    {
+        if (inShipPhase || shipIsLeaving)
+        {
+            return;
+        }
+        ShipLeave();
+    }
+
+    public void ShipLeave()
+    {
+        if (inShipPhase || shipIsLeaving)
+        {
+            return;
+        }
+        shipIsLeaving = true;
+        shipHasLanded = false;
+        StartCoroutine(TakeOff());
+    }
+
+    private IEnumerator TakeOff()
+    {
+        yield return new WaitForSeconds(takeoffTime);
+        shipIsLeaving = false;
+        inShipPhase = true;
+        allPlayersDead = false;
+    }
+
+    public void SetPlayerObjectExtrapolate(bool enable)
+    {
+    }
+
+    public void SetSpectateCameraToGameOverMode(bool enableGameOver, PlayerControllerB localPlayer = null)
+    {
+    }
+}
+
+public class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance;
+
+    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
+    public List<ulong> playersFinishedGeneratingFloor = new List<ulong>();
+    public bool dungeonCompletedGenerating;
+    public bool powerOffPermanently;
+
+    public void Awake()
+    {
+        Instance = this;
+    }
+
+    public void Start()
+    {
+        playersFinishedGeneratingFloor.Clear();
+    }
+
+    // Builds the interior, then this peer reports the level as done.
+    public void GenerateNewFloor()
+    {
+        dungeonCompletedGenerating = false;
+        playersFinishedGeneratingFloor.Clear();
+        dungeonCompletedGenerating = true;
+        var net = NetworkManager.Singleton;
+        FinishedGeneratingLevelServerRpc(net != null ? net.LocalClientId : 0ul);
+    }
+
+    public void FinishedGeneratingLevelServerRpc(ulong clientId)
+    {
+        if (!playersFinishedGeneratingFloor.Contains(clientId))
+        {
+            playersFinishedGeneratingFloor.Add(clientId);
+        }
+    }
+
+    public void PowerSwitchOnClientRpc()
+    {
+        if (ClientRpcRunsHere())
+        {
+            SetPower(true);
+        }
+    }
+
+    public void PowerSwitchOffClientRpc()
+    {
+        if (ClientRpcRunsHere())
+        {
+            SetPower(false);
+        }
+    }
+
+    // A client rpc's body runs when it arrives (the execute stage) or on the host, which is a
+    // client too.
+    private bool ClientRpcRunsHere()
+    {
+        return (int)__rpc_exec_stage == 1 || IsServer;
+    }
+
+    private void SetPower(bool on)
+    {
+        foreach (var box in FindObjectsOfType<BreakerBox>())
+        {
+            box.isPowerOn = on;
+        }
+    }
+
+    // Enemies within range hear it; a closed ship halves the range.
+    public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f,
+        int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
+    {
+        if (noiseIsInsideClosedShip)
+        {
+            noiseRange /= 2f;
+        }
+        foreach (var e in SpawnedEnemies.ToList())
+        {
+            if (e != null && !e.isEnemyDead && Vector3.Distance(e.transform.position, noisePosition) <= noiseRange)
+            {
+                e.DetectNoise(noisePosition, noiseLoudness, timesPlayedInSameSpot, noiseID);
+            }
+        }
+    }
+}
+
+public class HUDManager : NetworkBehaviour
+{
+    public static HUDManager Instance;
+
+    public Animator dialogueBoxAnimator;
+    public TextMeshProUGUI dialogueBoxText;
+    public Animator gasHelmetAnimator;
+    public Animator gameOverAnimator;
+    public AudioLowPassFilter audioListenerLowPass;
+    public TextMeshProUGUI holdingTwoHandedItem;
+    public TextMeshProUGUI spectatorTipText;
+    public TextMeshProUGUI tipsPanelHeader;
+    public TextMeshProUGUI tipsPanelBody;
+    // Above zero while a scan is going out.
+    public float playerPingingScan;
+    private Coroutine readDialogueCoroutine;
+
+    public void Awake()
+    {
+        Instance = this;
+        if (dialogueBoxAnimator == null) dialogueBoxAnimator = Part<Animator>("DialogueBox");
+        if (dialogueBoxText == null) dialogueBoxText = Part<TextMeshProUGUI>("DialogueText");
+        if (gasHelmetAnimator == null) gasHelmetAnimator = Part<Animator>("GasHelmet");
+        if (gameOverAnimator == null) gameOverAnimator = Part<Animator>("GameOverScreen");
+        if (audioListenerLowPass == null) audioListenerLowPass = Part<AudioLowPassFilter>("AudioListener");
+        if (holdingTwoHandedItem == null) holdingTwoHandedItem = Part<TextMeshProUGUI>("HoldingTwoHanded");
+        if (spectatorTipText == null) spectatorTipText = Part<TextMeshProUGUI>("SpectatorTip");
+        if (tipsPanelHeader == null) tipsPanelHeader = Part<TextMeshProUGUI>("TipHeader");
+        if (tipsPanelBody == null) tipsPanelBody = Part<TextMeshProUGUI>("TipBody");
+    }
+
+    private T Part<T>(string partName) where T : Component
+    {
+        var go = new GameObject(partName);
+        go.transform.SetParent(transform, false);
+        return go.AddComponent<T>();
+    }
+
+    public void Start()
+    {
+        dialogueBoxAnimator.SetBool("Open", false);
+    }
+
+    public void Update()
+    {
+        if (playerPingingScan > 0f)
+        {
+            playerPingingScan = Mathf.Max(0f, playerPingingScan - Time.deltaTime);
+        }
+    }
+
+    public void PingScan_performed(InputAction.CallbackContext context)
+    {
+        var p = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (p == null || p.isPlayerDead || playerPingingScan > 0f)
+        {
+            return;
+        }
+        playerPingingScan = 0.3f;
+    }
+
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+        tipsPanelHeader.text = headerText;
+        tipsPanelBody.text = bodyText;
+    }
+
+    public void DisplaySpectatorTip(string tipText)
+    {
+        spectatorTipText.text = tipText;
+    }
+
+    public void ReadDialogue(DialogueSegment[] dialogueArray)
+    {
+        if (readDialogueCoroutine != null)
+        {
+            StopCoroutine(readDialogueCoroutine);
+        }
+        readDialogueCoroutine = StartCoroutine(ReadOutDialogue(dialogueArray));
+    }
+
+    private IEnumerator ReadOutDialogue(DialogueSegment[] dialogueArray)
+    {
+        dialogueBoxAnimator.SetBool("Open", true);
+        foreach (var segment in dialogueArray)
+        {
+            dialogueBoxText.text = segment.bodyText;
+            yield return new WaitForSeconds(segment.waitTime);
+        }
+        dialogueBoxAnimator.SetBool("Open", false);
+        readDialogueCoroutine = null;
+    }
+
+    public void RemoveSpectateUI()
+    {
+        spectatorTipText.text = "";
+    }
+
+    public void UpdateBoxesSpectateUI()
+    {
+    }
+
+    public void HideHUD(bool hide)
+    {
+    }
+
+    public void SetNearDepthOfFieldEnabled(bool enabled)
+    {
+    }
+
+    public void UpdateHealthUI(int health, bool hurtPlayer = true)
+    {
+    }
+
+    public void SetCracksOnVisor(float amount)
+    {
+    }
+}
+
+public class DialogueSegment
+{
+    public string speakerText;
+    public string bodyText;
+    public float waitTime = 5f;
+}
+
+public class Terminal : NetworkBehaviour
+{
+    public static Terminal Instance;
+
+    // -1 when no vehicle is on order.
+    public int orderedVehicleFromTerminal = -1;
+
+    public void Awake()
+    {
+        Instance = this;
+    }
+
+    public void Start()
+    {
+        orderedVehicleFromTerminal = -1;
+    }
+}
+
+// The day's clock: at the end of the day the ship leaves on its own.
+public class TimeOfDay : NetworkBehaviour
+{
+    public static TimeOfDay Instance;
+
+    public float currentDayTime;
+    public float totalTime = 900f;
+
+    public void Awake()
+    {
+        Instance = this;
+    }
+
+    public void Start()
+    {
+        currentDayTime = 0f;
+    }
+
+    public void Update()
+    {
+        var round = StartOfRound.Instance;
+        if (round == null || round.inShipPhase || round.shipIsLeaving)
+        {
+            return;
+        }
+        currentDayTime += Time.deltaTime;
+        if (currentDayTime >= totalTime)
+        {
+            round.ShipLeaveAutomatically(true);
+        }
+    }
+}
+
+public class SoundManager : NetworkBehaviour
+{
+    public static SoundManager Instance;
+
+    public float[] playerVoicePitchTargets = new float[4];
+    public float[] playerVoicePitches = new float[4];
+
+    public void Awake()
+    {
+        Instance = this;
+    }
+
+    public void Start()
+    {
+        for (int i = 0; i < playerVoicePitches.Length; i++)
+        {
+            playerVoicePitchTargets[i] = 1f;
+            playerVoicePitches[i] = 1f;
+        }
+    }
+
+    public void SetPlayerPitch(float pitch, int playerObjNum)
+    {
+        if (playerObjNum >= 0 && playerObjNum < playerVoicePitches.Length)
+        {
+            playerVoicePitches[playerObjNum] = pitch;
+        }
+    }
+}
+
+public class QuickMenuManager : MonoBehaviour
+{
+    public bool isMenuOpen;
+
+    public void Start()
+    {
+        isMenuOpen = false;
+    }
+}
+
+public class ShipBuildModeManager : NetworkBehaviour
+{
+    public static ShipBuildModeManager Instance;
+
+    public void Awake()
+    {
+        Instance = this;
+    }
+}
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance;
+
+    public PlayerControllerB localPlayerController;
+    public int maxAllowedPlayers = 4;
+
+    public void Awake()
+    {
+        Instance = this;
+        DontDestroyOnLoad(gameObject);
+    }
+
+    public void Start()
+    {
+        if (NetworkManager.Singleton != null)
+        {
+            NetworkManager.Singleton.ConnectionApprovalCallback = ConnectionApproval;
+        }
+    }
+
+    // A join is approved while the lobby has room.
+    public void ConnectionApproval(NetworkManager.ConnectionApprovalRequest request, NetworkManager.ConnectionApprovalResponse response)
+    {
+        var round = StartOfRound.Instance;
+        int taken = round != null ? round.ClientPlayerList.Count : 0;
+        response.Approved = taken < maxAllowedPlayers;
+        response.Reason = response.Approved ? "" : "Lobby is full!";
+    }
+}
+
+public class MenuManager : MonoBehaviour
+{
+    public static MenuManager Instance;
+
+    public bool isMainMenuOpen;
+
+    public void Awake()
+    {
+        Instance = this;
+    }
+
+    public void Start()
+    {
+        isMainMenuOpen = true;
+    }
+}
+
+public class BreakerBox : NetworkBehaviour
+{
+    public bool isPowerOn = true;
+}
+
+[System.Serializable]
+public class FootstepSurface
+{
+    public string surfaceTag;
+    public AudioClip hitSurfaceSFX;
+}

@@ -1,0 +1,331 @@
+// Stand-in for the game's player: health, death, stamina, looking, jumping and the state the
+// game keeps on each player. Plain behaviour.
+using System.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+public enum CauseOfDeath
+{
+    Unknown,
+    Bludgeoning,
+    Gravity,
+    Blast,
+    Abandoned,
+}
+
+namespace GameNetcodeStuff
+{
+    public class PlayerControllerB : NetworkBehaviour, IHittable
+    {
+        public string playerUsername = "Player";
+        public ulong playerClientId;
+        public int health = 100;
+        public bool isPlayerDead;
+        public bool isPlayerControlled;
+        public bool criticallyInjured;
+        public bool hasBeenCriticallyInjured;
+        public bool bleedingHeavily;
+
+        public float sprintMeter = 1f;
+        // Seconds of sprinting a full meter lasts.
+        public float sprintTime = 11f;
+        public bool isSprinting;
+        public bool isJumping;
+        public bool isCrouching;
+        public float movementSpeed = 4.6f;
+        public float carryWeight = 1f;
+        public float hinderedMultiplier = 1f;
+        public int isMovementHindered;
+        public int sourcesCausingSinking;
+        public bool isSinking;
+        public bool isUnderwater;
+        public float sinkingValue;
+        public Vector3 externalForces;
+        public Vector3 externalForceAutoFade;
+
+        public bool isClimbingLadder;
+        public bool clampLooking;
+        public bool inVehicleAnimation;
+        public bool disableMoveInput;
+        public bool disableLookInput;
+        public bool disableInteract;
+        public bool isInElevator;
+        public bool isInHangarShipRoom;
+        public bool isInsideFactory;
+        public bool parentedToElevatorLastFrame;
+        public bool setPositionOfDeadPlayer;
+        public bool hasBegunSpectating;
+        public bool activatingItem;
+        public bool twoHanded;
+        public bool isGrabbingObjectAnimation;
+        public bool inShockingMinigame;
+        public bool inSpecialInteractAnimation;
+        public bool freeRotationInInteractAnimation;
+        public bool disableSyncInAnimation;
+        public bool inTerminalMenu;
+        public bool isTypingChat;
+        public bool holdingWalkieTalkie;
+        public bool speakingToWalkieTalkie;
+        public bool voiceMuffledByEnemy;
+        public EnemyAI inAnimationWithEnemy;
+        public Transform overrideGameOverSpectatePivot;
+        public PlayerControllerB spectatedPlayerScript;
+
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        // The slot for one special item; DestroyItemInSlotAndSync calls it slot 50.
+        public GrabbableObject ItemOnlySlot;
+        public GrabbableObject currentlyHeldObjectServer;
+
+        public QuickMenuManager quickMenuManager;
+        public CharacterController thisController;
+        public Camera gameplayCamera;
+        public Animator playerBodyAnimator;
+        public Animator mapRadarDotAnimator;
+        public Light helmetLight;
+        public AudioSource statusEffectAudio;
+
+        private float cameraUp;
+        private Vector2 smoothLook;
+
+        public void Awake()
+        {
+            if (thisController == null) thisController = GetComponent<CharacterController>();
+            if (thisController == null)
+            {
+                // Standing on its feet: the body starts at the player's position.
+                thisController = gameObject.AddComponent<CharacterController>();
+                thisController.center = new Vector3(0f, 1f, 0f);
+            }
+            if (playerBodyAnimator == null) playerBodyAnimator = GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
+            if (statusEffectAudio == null) statusEffectAudio = gameObject.AddComponent<AudioSource>();
+            if (gameplayCamera == null)
+            {
+                gameplayCamera = Part<Camera>("PlayerEye");
+                gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            }
+            if (helmetLight == null) helmetLight = Part<Light>("HelmetLight");
+            if (mapRadarDotAnimator == null) mapRadarDotAnimator = Part<Animator>("MapDot");
+        }
+
+        private T Part<T>(string partName) where T : Component
+        {
+            var go = new GameObject(partName);
+            go.transform.SetParent(transform, false);
+            return go.AddComponent<T>();
+        }
+
+        public void Start()
+        {
+            if (quickMenuManager == null) quickMenuManager = FindObjectOfType<QuickMenuManager>();
+        }
+
+        private bool IsLocalPlayer()
+        {
+            return GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this;
+        }
+
+        // Stamina drains while sprinting and comes back at half that rate; outside forces move
+        // the player for this frame.
+        public void Update()
+        {
+            if (isPlayerDead || !isPlayerControlled)
+            {
+                return;
+            }
+            if (IsLocalPlayer())
+            {
+                var sprint = InputSystem.actions?.FindAction("Sprint");
+                if (sprint != null) isSprinting = sprint.IsPressed();
+            }
+            float step = Time.deltaTime / sprintTime;
+            sprintMeter = Mathf.Clamp01(isSprinting ? sprintMeter - step : sprintMeter + step * 0.5f);
+            if (thisController != null && thisController.enabled && externalForces != Vector3.zero)
+            {
+                thisController.Move(externalForces * Time.deltaTime);
+            }
+            externalForces = Vector3.zero;
+        }
+
+        public void Jump_performed(InputAction.CallbackContext context)
+        {
+            if (isPlayerDead || !isPlayerControlled || isJumping || disableMoveInput || isClimbingLadder || inSpecialInteractAnimation)
+            {
+                return;
+            }
+            sprintMeter = Mathf.Clamp01(sprintMeter - 0.08f);
+            StartCoroutine(Jump());
+        }
+
+        private IEnumerator Jump()
+        {
+            isJumping = true;
+            yield return new WaitForSeconds(0.5f);
+            isJumping = false;
+        }
+
+        public void CalculateNormalLookingInput(Vector2 inputVector)
+        {
+            Turn(inputVector);
+        }
+
+        // Eases toward the input instead of following it at once.
+        public void CalculateSmoothLookingInput(Vector2 inputVector)
+        {
+            smoothLook = (smoothLook + inputVector) * 0.5f;
+            Turn(smoothLook);
+        }
+
+        // Sideways turns the body, up and down tilts the eye.
+        private void Turn(Vector2 look)
+        {
+            if (disableLookInput)
+            {
+                return;
+            }
+            transform.localEulerAngles = new Vector3(0f, transform.localEulerAngles.y + look.x, 0f);
+            cameraUp = Mathf.Clamp(cameraUp - look.y, -80f, 60f);
+            gameplayCamera.transform.localEulerAngles = new Vector3(cameraUp, 0f, 0f);
+        }
+
+        // No one gets hurt while the ship is in orbit.
+        public bool AllowPlayerDeath()
+        {
+            return StartOfRound.Instance == null || !StartOfRound.Instance.inShipPhase;
+        }
+
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true,
+            CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false,
+            Vector3 force = default)
+        {
+            if (isPlayerDead || !AllowPlayerDeath())
+            {
+                return;
+            }
+            health = Mathf.Max(health - damageNumber, 0);
+            if (health <= 0)
+            {
+                KillPlayer(force, true, causeOfDeath, deathAnimation);
+                return;
+            }
+            if (IsLocalPlayer() && HUDManager.Instance != null)
+            {
+                HUDManager.Instance.UpdateHealthUI(health, true);
+            }
+        }
+
+        // Dead players stop counting as living; when none are left, the host's ship leaves.
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown,
+            int deathAnimation = 0, Vector3 positionOffset = default, bool setOverrideDropItems = false)
+        {
+            if (isPlayerDead || !AllowPlayerDeath())
+            {
+                return;
+            }
+            isPlayerDead = true;
+            isPlayerControlled = false;
+            health = 0;
+            externalForces = Vector3.zero;
+            var round = StartOfRound.Instance;
+            if (round == null)
+            {
+                return;
+            }
+            round.livingPlayers = Mathf.Max(0, round.livingPlayers - 1);
+            if (round.livingPlayers == 0)
+            {
+                round.allPlayersDead = true;
+                if (round.IsServer)
+                {
+                    round.ShipLeaveAutomatically();
+                }
+            }
+        }
+
+        public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit)
+        {
+            DamagePlayer(damageAmount, true, false, CauseOfDeath.Bludgeoning, 0, false, hitDirection);
+        }
+
+        bool IHittable.Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit, bool playHitSFX, int hitID)
+        {
+            if (isPlayerDead || !AllowPlayerDeath())
+            {
+                return false;
+            }
+            DamagePlayerFromOtherClientServerRpc(force * 20, hitDirection, playerWhoHit != null ? (int)playerWhoHit.playerClientId : -1);
+            return true;
+        }
+
+        public void DestroyItemInSlotAndSync(int itemSlot)
+        {
+            GrabbableObject item;
+            if (itemSlot == 50)
+            {
+                item = ItemOnlySlot;
+                ItemOnlySlot = null;
+            }
+            else if (itemSlot >= 0 && itemSlot < ItemSlots.Length)
+            {
+                item = ItemSlots[itemSlot];
+                ItemSlots[itemSlot] = null;
+            }
+            else
+            {
+                return;
+            }
+            if (item == null)
+            {
+                return;
+            }
+            if (currentlyHeldObjectServer == item)
+            {
+                currentlyHeldObjectServer = null;
+            }
+            Destroy(item.gameObject);
+        }
+
+        public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f)
+        {
+            transform.position = pos;
+            if (withRotation)
+            {
+                transform.localEulerAngles = new Vector3(0f, rot, 0f);
+            }
+        }
+
+        public void ResetZAndXRotation()
+        {
+            transform.localEulerAngles = new Vector3(0f, transform.localEulerAngles.y, 0f);
+        }
+
+        public void DisablePlayerModel(GameObject playerObject, bool enable = false, bool disableLocalArms = false)
+        {
+            foreach (var r in playerObject.GetComponentsInChildren<Renderer>(true))
+            {
+                r.enabled = enable;
+            }
+        }
+
+        public void Crouch(bool crouch)
+        {
+            isCrouching = crouch;
+        }
+
+        public void ResetPlayerBloodObjects(bool isWet = false)
+        {
+        }
+
+        public void DisableJetpackControlsLocally()
+        {
+        }
+
+        public void SetSpectatedPlayerEffects(bool allPlayersDead = false)
+        {
+        }
+
+        public void UpdateSpecialAnimationValue(bool specialAnimation, short yVal = 0, float timed = 0f, bool climbingLadder = false)
+        {
+        }
+    }
+}
