@@ -213,7 +213,7 @@ public class RoundManager : NetworkBehaviour
     // client too.
     private bool ClientRpcRunsHere()
     {
-        return (int)__rpc_exec_stage == 1 || IsServer;
+        return __rpc_exec_stage == __RpcExecStage.Execute || IsServer;
     }
 
     private void SetPower(bool on)
@@ -258,6 +258,7 @@ public class HUDManager : NetworkBehaviour
     // Above zero while a scan is going out.
     public float playerPingingScan;
     private Coroutine readDialogueCoroutine;
+    private bool scanHeld;
 
     public void Awake()
     {
@@ -285,12 +286,20 @@ public class HUDManager : NetworkBehaviour
         dialogueBoxAnimator.SetBool("Open", false);
     }
 
+    // Pressing the scan key scans.
     public void Update()
     {
         if (playerPingingScan > 0f)
         {
             playerPingingScan = Mathf.Max(0f, playerPingingScan - Time.deltaTime);
         }
+        var scan = InputSystem.actions?.FindAction("PingScan");
+        bool held = scan != null && scan.IsPressed();
+        if (held && !scanHeld)
+        {
+            PingScan_performed(default);
+        }
+        scanHeld = held;
     }
 
     public void PingScan_performed(InputAction.CallbackContext context)

@@ -87,6 +87,7 @@ namespace GameNetcodeStuff
 
         private float cameraUp;
         private Vector2 smoothLook;
+        private bool jumpHeld;
 
         public void Awake()
         {
@@ -125,8 +126,8 @@ namespace GameNetcodeStuff
             return GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this;
         }
 
-        // Stamina drains while sprinting and comes back at half that rate; outside forces move
-        // the player for this frame.
+        // The local player's keys sprint and jump. Stamina drains while sprinting and comes back
+        // at half that rate; outside forces move the player for this frame.
         public void Update()
         {
             if (isPlayerDead || !isPlayerControlled)
@@ -137,6 +138,10 @@ namespace GameNetcodeStuff
             {
                 var sprint = InputSystem.actions?.FindAction("Sprint");
                 if (sprint != null) isSprinting = sprint.IsPressed();
+                var jump = InputSystem.actions?.FindAction("Jump");
+                bool held = jump != null && jump.IsPressed();
+                if (held && !jumpHeld) Jump_performed(default);
+                jumpHeld = held;
             }
             float step = Time.deltaTime / sprintTime;
             sprintMeter = Mathf.Clamp01(isSprinting ? sprintMeter - step : sprintMeter + step * 0.5f);
