@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace DunGen.Tags
@@ -106,5 +107,18 @@ namespace DunGen
     {
         // Rules mods add for the generator to consult on every proposed connection.
         public static List<TileConnectionRule> CustomConnectionRules = new List<TileConnectionRule>();
+
+        // The generator's check on a proposed connection: the custom rules by priority, the first
+        // that does not pass through decides; if none decides, the doorways connect.
+        public static bool IsValidDoorwayPairing(DoorwayProxy previousDoorway, DoorwayProxy nextDoorway)
+        {
+            var proposed = new ProposedConnection(previousDoorway, nextDoorway);
+            foreach (TileConnectionRule rule in CustomConnectionRules.OrderByDescending(r => r.Priority))
+            {
+                TileConnectionRule.ConnectionResult result = rule.ConnectionDelegate(proposed);
+                if (result != TileConnectionRule.ConnectionResult.Passthrough) return result == TileConnectionRule.ConnectionResult.Allow;
+            }
+            return true;
+        }
     }
 }
