@@ -1,5 +1,5 @@
 // Stand-in for Unity's rendering objects as plain state: renderers and their materials (per-renderer
-// copies from Renderer.materials), materials with colour properties their shader declares, shaders,
+// copies from Renderer.materials), meshes, materials with colour properties their shader declares, shaders,
 // lights, cameras, canvases, RectTransform, and asset bundles (a list of asset paths).
 using System;
 using System.Collections.Generic;
@@ -53,6 +53,16 @@ namespace UnityEngine
     public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer { }
+
+    public sealed class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+    }
 
     public sealed class Shader : Object
     {
