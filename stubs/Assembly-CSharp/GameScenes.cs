@@ -1,14 +1,28 @@
 // Stand-in for the game's scenes: what the main menu and the ship's scene hold, and the
 // scenes in the game's build.
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 
 public static class GameScenes
 {
     public static void Register()
     {
+        // The game's input actions, project-wide as Unity keeps them.
+        if (InputSystem.actions == null)
+        {
+            var actions = new InputActionAsset { name = "InputActions" };
+            var movement = actions.AddActionMap("Movement");
+            movement.AddAction("Jump", binding: "<Keyboard>/space");
+            movement.AddAction("Sprint", binding: "<Keyboard>/leftShift");
+            movement.AddAction("ActivateItem", binding: "<Mouse>/leftButton");
+            movement.AddAction("PingScan", binding: "<Mouse>/rightButton");
+            InputSystem.actions = actions;
+        }
+
         SceneManager.SceneContents["MainMenu"] = () =>
         {
             new GameObject("MenuManager").AddComponent<MenuManager>();
@@ -22,7 +36,18 @@ public static class GameScenes
         SceneManager.SceneContents["SampleSceneRelay"] = () =>
         {
             Make<HUDManager>();
-            var round = Make<StartOfRound>();
+            // The ship: its inner hull holds the floor's mesh and the walls' collider.
+            var ship = new GameObject("HangarShip");
+            var hull = new GameObject("ShipInside", typeof(MeshRenderer), typeof(MeshCollider));
+            hull.transform.SetParent(ship.transform, false);
+            hull.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "ShipHull" };
+            // Unity fills a component's fields before it wakes up.
+            var roundObject = new GameObject("StartOfRound");
+            roundObject.SetActive(false);
+            var round = roundObject.AddComponent<StartOfRound>();
+            round.elevatorTransform = ship.transform;
+            round.spectateCamera = new GameObject("SpectateCamera").AddComponent<Camera>();
+            roundObject.SetActive(true);
             Make<RoundManager>();
             Make<Terminal>();
             Make<TimeOfDay>();
@@ -30,9 +55,9 @@ public static class GameScenes
             Make<QuickMenuManager>();
             Make<ShipBuildModeManager>();
 
-            var ship = new GameObject("HangarShip");
-            round.elevatorTransform = ship.transform;
             round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+            round.footstepSurfaces = new[] { "Concrete", "Metal", "Wood" }.Select(t => new FootstepSurface
+                { surfaceTag = t, hitSurfaceSFX = AudioClip.Create(t + "Hit", 4410, 1, 44100, false) }).ToArray();
 
             const int players = 4;
             round.allPlayerScripts = new PlayerControllerB[players];

@@ -325,8 +325,10 @@ namespace GameNetcodeStuff
         {
         }
 
+        // A spectator sees the lighting of where the spectated player is.
         public void SetSpectatedPlayerEffects(bool allPlayersDead = false)
         {
+            if (spectatedPlayerScript != null) isInsideFactory = spectatedPlayerScript.isInsideFactory;
         }
 
         public void UpdateSpecialAnimationValue(bool specialAnimation, short yVal = 0, float timed = 0f, bool climbingLadder = false)
