@@ -39,7 +39,8 @@ public class StartOfRound : NetworkBehaviour
         Instance = this;
     }
 
-    // The host's own player joins the lobby.
+    // The host's own player joins the lobby; the host seats players as they join and frees their
+    // seats as they leave.
     public void Start()
     {
         var net = NetworkManager.Singleton;
@@ -47,6 +48,40 @@ public class StartOfRound : NetworkBehaviour
         if ((net == null || net.IsServer) && allPlayerScripts.Length > 0 && !ClientPlayerList.ContainsKey(me))
         {
             OnPlayerConnectedClientRpc(me, 0);
+        }
+        if (net != null && net.IsServer)
+        {
+            hostNetwork = net;
+            net.OnClientConnectedCallback += OnClientConnect;
+            net.OnClientDisconnectCallback += OnClientDisconnect;
+        }
+    }
+
+    private NetworkManager hostNetwork;
+
+    public override void OnDestroy()
+    {
+        if (hostNetwork != null)
+        {
+            hostNetwork.OnClientConnectedCallback -= OnClientConnect;
+            hostNetwork.OnClientDisconnectCallback -= OnClientDisconnect;
+        }
+    }
+
+    private void OnClientConnect(ulong clientId)
+    {
+        int seat = Enumerable.Range(0, allPlayerScripts.Length).FirstOrDefault(i => !ClientPlayerList.ContainsValue(i), -1);
+        if (!ClientPlayerList.ContainsKey(clientId) && seat >= 0)
+        {
+            OnPlayerConnectedClientRpc(clientId, seat);
+        }
+    }
+
+    private void OnClientDisconnect(ulong clientId)
+    {
+        if (ClientPlayerList.TryGetValue(clientId, out int seat))
+        {
+            OnPlayerDC(seat, clientId);
         }
     }
 
@@ -342,6 +377,21 @@ public class HUDManager : NetworkBehaviour
         }
         dialogueBoxAnimator.SetBool("Open", false);
         readDialogueCoroutine = null;
+    }
+
+    public List<string> ChatMessageHistory = new List<string>();
+
+    // The line goes out to every player's chat.
+    public void AddTextToChatOnServer(string chatMessage, int playerId = -1)
+    {
+        var round = StartOfRound.Instance;
+        bool named = round != null && playerId >= 0 && playerId < round.allPlayerScripts.Length;
+        AddChatMessage(chatMessage, named ? round.allPlayerScripts[playerId].playerUsername : "");
+    }
+
+    public void AddChatMessage(string chatMessage, string nameOfUserWhoTyped = "")
+    {
+        ChatMessageHistory.Add(string.IsNullOrEmpty(nameOfUserWhoTyped) ? chatMessage : nameOfUserWhoTyped + ": " + chatMessage);
     }
 
     public void RemoveSpectateUI()

@@ -50,6 +50,8 @@ namespace BepInEx
             PluginPath = Path.Combine(BepInExRootPath, "plugins");
             Directory.CreateDirectory(ConfigPath);
             Directory.CreateDirectory(PluginPath);
+            // Harmony's own debug log (Harmony.DEBUG) is kept beside the BepInEx log.
+            Environment.SetEnvironmentVariable("HARMONY_LOG_FILE", Path.Combine(BepInExRootPath, "harmony.log.txt"));
         }
     }
 
