@@ -3,20 +3,19 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 
 namespace UnityEngine
 {
     public static class Time
     {
-        private static readonly Stopwatch Clock = Stopwatch.StartNew();
         public const float Step = 1f / 60f;
         public static float time { get; internal set; }
         public static float deltaTime => Step;
         public static float unscaledDeltaTime => Step;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
+        // Frames are this machine's only clock: each takes its step of real time too.
+        public static float realtimeSinceStartup => time;
     }
 
     // Whoever plays the engine (the start program, a test) calls Step to run frames.
@@ -81,7 +80,7 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone { get; internal set; }
+        public virtual bool isDone { get; internal set; }
         public float progress => isDone ? 1f : 0f;
     }
 

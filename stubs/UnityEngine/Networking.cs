@@ -1,89 +1,58 @@
-// Stand-in for Unity's web requests (UnityEngine.Networking): file:// addresses are read and, for
-// texture requests, decoded as PNG when the request is sent; there is no network, so any other
-// address fails with a connection error.
+// Stand-in for Unity's web requests (UnityEngine.Networking): only file: addresses, read when the
+// request is sent; the operation completes on a later frame. A texture request makes a texture of
+// the picture's size, as ImageConversion reads it.
 using System;
 using System.IO;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public static class DownloadHandlerTexture
     {
-        public byte[] data { get; internal set; }
-        internal virtual void Received(byte[] bytes) { data = bytes; }
-        internal virtual bool Accepts => true;
-        public void Dispose() { }
-    }
-
-    public sealed class DownloadHandlerTexture : DownloadHandler
-    {
-        private readonly bool _readable;
-        public Texture2D texture { get; private set; }
-
-        public DownloadHandlerTexture(bool readable) { _readable = readable; }
-
-        internal override void Received(byte[] bytes)
-        {
-            base.Received(bytes);
-            if (Png.TryDecode(bytes, out int w, out int h, out byte[] rgba))
-            {
-                texture = new Texture2D(w, h);
-                texture.SetDecoded(w, h, rgba, true, _readable);
-            }
-        }
-
-        internal override bool Accepts => texture != null;
-
+        // The picture once the request has succeeded, otherwise null.
         public static Texture2D GetContent(UnityWebRequest www)
         {
-            if (!(www.downloadHandler is DownloadHandlerTexture handler)) throw new InvalidOperationException("The UnityWebRequest has no DownloadHandlerTexture.");
-            return handler.texture;
+            if (www.disposed) throw new ObjectDisposedException(nameof(UnityWebRequest));
+            return www.result == UnityWebRequest.Result.Success ? www.texture : null;
         }
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
+        internal int sentIn;
+        public override bool isDone => Time.frameCount > sentIn;
     }
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
-        public string url { get; set; }
-        public Result result { get; private set; } = Result.InProgress;
-        public string error { get; private set; }
-        public DownloadHandler downloadHandler { get; set; }
-        public bool isDone => result != Result.InProgress;
+        private readonly Uri _uri;
+        private UnityWebRequestAsyncOperation _op;
+        private Result _outcome;
+        internal Texture2D texture;
+        internal bool disposed;
 
-        public UnityWebRequest(string url) { this.url = url; }
+        internal UnityWebRequest(string url) { Uri.TryCreate(url, UriKind.Absolute, out _uri); }
+
+        public Result result => _op != null && _op.isDone ? _outcome : Result.InProgress;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
-            Uri uri = Uri.TryCreate(url, UriKind.Absolute, out Uri u) ? u : null;
-            if (uri == null || !uri.IsFile || !File.Exists(uri.LocalPath))
-            {
-                result = Result.ConnectionError;
-                error = "Cannot connect to destination host";
-            }
+            if (_uri == null || !_uri.IsFile || !File.Exists(_uri.LocalPath)) _outcome = Result.ConnectionError;
             else
             {
-                byte[] bytes = File.ReadAllBytes(uri.LocalPath);
-                downloadHandler?.Received(bytes);
-                bool ok = downloadHandler == null || downloadHandler.Accepts;
-                result = ok ? Result.Success : Result.DataProcessingError;
-                error = ok ? null : "Failed to decode the downloaded data";
+                texture = new Texture2D(2, 2);
+                _outcome = texture.LoadImage(File.ReadAllBytes(_uri.LocalPath)) ? Result.Success : Result.DataProcessingError;
             }
-            op.isDone = true;
-            return op;
+            return _op = new UnityWebRequestAsyncOperation { sentIn = Time.frameCount };
         }
 
-        public void Dispose() { downloadHandler?.Dispose(); }
+        public void Dispose() { disposed = true; }
     }
 
     public static class UnityWebRequestTexture
     {
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable)
-            => new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerTexture(!nonReadable) };
+        // nonReadable keeps no CPU copy of the pixels; this device keeps none either way.
+        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => new UnityWebRequest(uri);
     }
 }
