@@ -532,7 +532,20 @@ public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance;
 
-    public PlayerControllerB localPlayerController;
+    // Peers in this process share the host's world: a joined client's local player is the one
+    // seated for its client id, as its own OnPlayerConnectedClientRpc would set it.
+    private PlayerControllerB hostPlayer;
+    public PlayerControllerB localPlayerController
+    {
+        get
+        {
+            var net = NetworkManager.Singleton;
+            var round = StartOfRound.Instance;
+            return net != null && net.IsListening && !net.IsServer && round != null && round.ClientPlayerList.TryGetValue(net.LocalClientId, out int seat)
+                ? round.allPlayerScripts[seat] : hostPlayer;
+        }
+        set => hostPlayer = value;
+    }
     public int maxAllowedPlayers = 4;
 
     public void Awake()
