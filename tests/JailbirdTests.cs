@@ -29,8 +29,8 @@ public class JailbirdTests : IDisposable
     private readonly Game _game;
     private NetworkManager _net;
     private PlayerControllerB _me;
-    private static InputAction Scan => InputSystem.actions.FindAction("PingScan");
-    private static Item Jailbird { get { var p = BepInEx.Bootstrap.Chainloader.PluginInfos["com.github.jbauthor.LCJailbird"].Instance; return (Item)p.GetType().GetField("jailbirdItem").GetValue(p); } }
+    internal static InputAction Scan => InputSystem.actions.FindAction("PingScan");
+    internal static Item Jailbird { get { var p = BepInEx.Bootstrap.Chainloader.PluginInfos["com.github.jbauthor.LCJailbird"].Instance; return (Item)p.GetType().GetField("jailbirdItem").GetValue(p); } }
 
     public JailbirdTests(Game game) { _game = game; Land(); }
 
@@ -51,7 +51,7 @@ public class JailbirdTests : IDisposable
         Frames.Run(10.1f);
     }
 
-    private static GameObject Box(Vector3 at, Vector3 size, int layer, string tag = "Untagged", bool trigger = false)
+    internal static GameObject Box(Vector3 at, Vector3 size, int layer, string tag = "Untagged", bool trigger = false)
     {
         var go = new GameObject("Box") { layer = layer, tag = tag };
         go.transform.position = at;
@@ -60,19 +60,21 @@ public class JailbirdTests : IDisposable
         return go;
     }
 
-    private JailbirdItem Hold(int charges = 5)
+    private JailbirdItem Hold(int charges = 5) => Hold(_me, charges);
+
+    internal static JailbirdItem Hold(PlayerControllerB me, int charges = 5)
     {
-        var go = Object.Instantiate(Jailbird.spawnPrefab, _me.transform.position, Quaternion.identity);
+        var go = Object.Instantiate(Jailbird.spawnPrefab, me.transform.position, Quaternion.identity);
         go.GetComponent<NetworkObject>().Spawn();
         var j = go.GetComponent<JailbirdItem>();
-        (j.charges, j.playerHeldBy, j.isHeld) = (charges, _me, true);
-        _me.ItemSlots[0] = _me.currentlyHeldObjectServer = j;
+        (j.charges, j.playerHeldBy, j.isHeld) = (charges, me, true);
+        me.ItemSlots[0] = me.currentlyHeldObjectServer = j;
         j.EquipItem();
         Frames.Step();
         return j;
     }
 
-    private T Enemy<T>(int hp, float z, float x = 0f, int prefabHP = 0) where T : EnemyAI
+    internal static T Enemy<T>(int hp, float z, float x = 0f, int prefabHP = 0) where T : EnemyAI
     {
         var go = Box(new Vector3(x, 0, z), new Vector3(1, 2, 1), 19, "Enemy", true);
         go.GetComponent<BoxCollider>().center = Vector3.up;
@@ -88,10 +90,10 @@ public class JailbirdTests : IDisposable
         return e;
     }
 
-    private static void Swing(JailbirdItem j) { j.ItemActivate(true); Frames.Run(0.6f); }
-    private static void Charge(float hold = 2.6f, float after = 0.5f) { Scan.SetPressed(true); Frames.Run(hold); Scan.SetPressed(false); Frames.Run(after); }
+    internal static void Swing(JailbirdItem j) { j.ItemActivate(true); Frames.Run(0.6f); }
+    internal static void Charge(float hold = 2.6f, float after = 0.5f) { Scan.SetPressed(true); Frames.Run(hold); Scan.SetPressed(false); Frames.Run(after); }
     private int Hurt(int damage) { int before = _me.health; _me.DamagePlayer(damage); return before - _me.health; }
-    private static void Wall() => Box(new Vector3(0, 1, 1.5f), new Vector3(3, 2, 1), 8, "Wood");
+    internal static GameObject Wall() => Box(new Vector3(0, 1, 1.5f), new Vector3(3, 2, 1), 8, "Wood");
 
     [Fact]
     public void LCJailbirdsItemIsReplacedByTheRework()

@@ -154,7 +154,7 @@ public class PatchFixesTests
             Frames.Step();
             perFrame.Add(items.Count(Prepared) - before);
         }
-        Assert.Equal(queued + items.Length, DiagnosticsTelemetry.SpongeItemsQueued);
+        Assert.Equal(queued + StartOfRound.Instance.allItemsList.itemsList.Count, DiagnosticsTelemetry.SpongeItemsQueued);
         Assert.True(perFrame.Count > 1 && perFrame.All(n => n >= 1), string.Join(",", perFrame));
         foreach (GrabbableObject g in items) Assert.Single(Regex.Matches(_game.Log, "Prepared " + g.name + "\r?\n"));
         Assert.Single(items.Select(g => g.GetComponentInChildren<MeshFilter>().sharedMesh).Distinct());

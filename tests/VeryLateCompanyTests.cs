@@ -13,8 +13,10 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 // A host and joining peers in one process over one game world. The host plays the game's server
-// side (approval, seating, server rpcs) and its frames are the ones the test steps; a joiner's own
-// side (its frames, the messages it gets) runs with Singleton switched to it.
+// side (approval, seating, server rpcs) and its frames are the ones the test steps. The plug-in's
+// statics hold one peer's state, as on one machine: so a joiner runs frames only as it joins (its
+// plug-ins register their message handlers; join before the host keeps state on anyone), and
+// afterwards its side runs only in the messages it gets, with Singleton switched to it.
 public static class Peers
 {
     // The ship's scene, hosted, with the game's connection approval.

@@ -56,6 +56,7 @@ public static class GameScenes
             Make<ShipBuildModeManager>();
 
             round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+            round.allItemsList.itemsList.Add(Jetpack());
             round.footstepSurfaces = new[] { "Concrete", "Metal", "Wood" }.Select(t => new FootstepSurface
                 { surfaceTag = t, hitSurfaceSFX = AudioClip.Create(t + "Hit", 4410, 1, 44100, false) }).ToArray();
 
@@ -90,6 +91,23 @@ public static class GameScenes
             "Assets/Scenes/Level2Assurance.unity",
             "Assets/Scenes/Level3Vow.unity",
         };
+    }
+
+    // The jetpack, its prefab (with its smoke trail) kept out of the scenes like every item's.
+    private static Item jetpack;
+    private static Item Jetpack()
+    {
+        if (jetpack != null) return jetpack;
+        var prefab = new GameObject("Jetpack");
+        prefab.SetActive(false);
+        Object.DontDestroyOnLoad(prefab);
+        var trail = new GameObject("SmokeTrail");
+        trail.transform.SetParent(prefab.transform, false);
+        prefab.AddComponent<JetpackItem>().smokeTrailParticle = trail.AddComponent<ParticleSystem>();
+        jetpack = ScriptableObject.CreateInstance<Item>();
+        jetpack.name = "Jetpack";
+        jetpack.spawnPrefab = prefab;
+        return jetpack;
     }
 
     private static T Make<T>() where T : Component

@@ -1,6 +1,7 @@
 // Stand-in for Unity's audio: clips with a length, and sources that play a clip (looping or for
-// the clip's length in game time) or one-shots over it; no sound is made.
+// the clip's length in game time) or one-shots over it, which it keeps; no sound is made.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -38,11 +39,17 @@ namespace UnityEngine
 
         public void Stop() { _playing = false; }
 
+        // The one-shots played over it, oldest first, for whoever listens.
+        public List<AudioClip> oneShots { get; private set; } = new List<AudioClip>();
+
         // Plays over whatever the source is playing without touching it.
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (clip == null) Debug.LogWarning("PlayOneShot was called with a null AudioClip.");
+            else if (isActiveAndEnabled) oneShots.Add(clip);
         }
+
+        internal override void ResetCopy() { base.ResetCopy(); oneShots = new List<AudioClip>(); }
     }
 
     public class AudioLowPassFilter : Behaviour

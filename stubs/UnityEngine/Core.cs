@@ -106,11 +106,24 @@ namespace UnityEngine
                 var clone = (Component)c.MemberwiseClone();
                 clone.gameObject = copy;
                 clone.ResetCopy();
+                Unserialized(clone);
                 copy.components.Add(clone);
                 map[c] = clone;
             }
             foreach (Transform child in source.transform.children.ToArray()) Clone(child.gameObject, copy.transform, map);
             return copy;
+        }
+
+        // A script's fields that Unity doesn't serialize (not public, or read-only) start in the
+        // copy as in a new instance.
+        private static void Unserialized(Component clone)
+        {
+            Type engine = typeof(Component), type = clone.GetType();
+            if (type.Assembly == engine.Assembly) return;
+            object fresh = Activator.CreateInstance(type, true);
+            for (Type t = type; t.Assembly != engine.Assembly; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsPublic || f.IsInitOnly) f.SetValue(clone, f.GetValue(fresh));
         }
 
         // Fields of a copied component that point into the copied hierarchy point at the copies.

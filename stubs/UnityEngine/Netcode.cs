@@ -1,8 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode), all peers in one process: one
 // NetworkManager per peer, a host that clients join (through its approval callback), named messages
 // delivered at once to the handler on the peer whose LocalClientId is the target (with Singleton
-// set to that peer while it runs), network objects spawned for the whole session, and
-// FastBufferWriter/Reader that really serialise values in order.
+// set to that peer while it runs, and what it sends going out from that peer), network objects
+// spawned for the whole session, and FastBufferWriter/Reader that really serialise values in order.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -222,6 +222,8 @@ namespace Unity.Netcode
         private const int MaxUnfragmented = 1300;
         private readonly NetworkManager _owner;
         private readonly Dictionary<string, HandleNamedMessageDelegate> _handlers = new Dictionary<string, HandleNamedMessageDelegate>();
+        // The peer whose handler is running now.
+        private static NetworkManager _handling;
 
         internal CustomMessagingManager(NetworkManager owner) { _owner = owner; }
 
@@ -237,17 +239,23 @@ namespace Unity.Netcode
             byte[] payload = messageStream.ToArray();
             if (payload.Length > MaxUnfragmented && networkDelivery != NetworkDelivery.ReliableFragmentedSequenced)
                 throw new OverflowException($"A {payload.Length}-byte message can't go out as {networkDelivery}; only ReliableFragmentedSequenced carries more than {MaxUnfragmented} bytes.");
+            // The peers share this process, so a plug-in's statics too: what a handler sends through a
+            // manager kept from another peer of the session goes out from the handler's own peer.
+            NetworkManager from = _handling != null && _owner.Session().Contains(_handling) ? _handling : _owner;
             foreach (ulong id in clientIds.ToArray())
             {
-                if (!_owner.IsServer && id != NetworkManager.ServerClientId) throw new InvalidOperationException("Clients can only send named messages to the server.");
-                _owner.Peer(id)?.CustomMessagingManager?.Receive(messageName, _owner.LocalClientId, payload);
+                if (!from.IsServer && id != NetworkManager.ServerClientId) throw new InvalidOperationException("Clients can only send named messages to the server.");
+                from.Peer(id)?.CustomMessagingManager?.Receive(messageName, from.LocalClientId, payload);
             }
         }
 
         private void Receive(string messageName, ulong sender, byte[] payload)
         {
-            if (_handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler))
-                NetworkManager.As(_owner, () => handler(sender, new FastBufferReader(payload)));
+            if (!_handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler)) return;
+            NetworkManager before = _handling;
+            _handling = _owner;
+            try { NetworkManager.As(_owner, () => handler(sender, new FastBufferReader(payload))); }
+            finally { _handling = before; }
         }
     }
 
