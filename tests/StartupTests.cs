@@ -46,8 +46,13 @@ public class StartupTests
         Assert.Contains("Early fixes: turned off in the config", all);
         Assert.Equal(Plugin.Fixes.Count, Regex.Matches(all, ": turned off in the config").Count - 1);
 
-        string one = Report(Game.RunStart(Game.NewRoot(config: "[2. Mod fixes]\nSCP3199MissingTag = false\n")));
+        string log = Game.RunStart(Game.NewRoot(config: "[1. General]\nDebugLog = true\n[2. Mod fixes]\nSCP3199MissingTag = false\n"));
+        string one = Report(log);
         Assert.Contains("SCP-3199 missing tag: turned off in the config", one);
         Assert.Single(Regex.Matches(one, "turned off in the config"));
+        // DebugLog adds its lines: the window build held for 2 Story Ship is only told of with it on.
+        Assert.Contains("ShipWindows: waiting for 2 Story Ship", log);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("SampleSceneRelay");
+        Assert.DoesNotContain("ShipWindows: waiting for 2 Story Ship", _game.Log);
     }
 }
