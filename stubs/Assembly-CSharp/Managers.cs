@@ -422,7 +422,6 @@ public class HUDManager : NetworkBehaviour
 
 public class DialogueSegment
 {
-    public string speakerText;
     public string bodyText;
     public float waitTime = 5f;
 }

@@ -7,7 +7,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
         public bool hit;
     }
 
@@ -27,7 +26,7 @@ namespace UnityEngine.AI
                 if (d <= best)
                 {
                     best = d;
-                    hit = new NavMeshHit { position = top, distance = d, hit = true };
+                    hit = new NavMeshHit { position = top, hit = true };
                 }
             }
             return hit.hit;
@@ -36,7 +35,6 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        public float speed = 3.5f;
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy && NavMesh.SamplePosition(transform.position, out _, 0.5f, NavMesh.AllAreas);
 
         public void Move(Vector3 offset)
@@ -49,8 +47,6 @@ namespace UnityEngine.AI
 
     public class NavMeshObstacle : Behaviour
     {
-        public Vector3 center;
         public Vector3 size = Vector3.one;
-        public bool carving;
     }
 }

@@ -8,14 +8,13 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: length, channels and frequency must be positive.");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
         }
     }
 
@@ -26,7 +25,6 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
 
         public bool isPlaying => _playing && clip != null && (loop || Time.time - _startedAt < clip.length);
@@ -52,8 +50,5 @@ namespace UnityEngine
         internal override void ResetCopy() { base.ResetCopy(); oneShots = new List<AudioClip>(); }
     }
 
-    public class AudioLowPassFilter : Behaviour
-    {
-        public float cutoffFrequency = 5000f;
-    }
+    public class AudioLowPassFilter : Behaviour { }
 }

@@ -38,7 +38,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
@@ -163,7 +162,6 @@ namespace UnityEngine
         public bool activeSelf { get; internal set; } = true;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -183,8 +181,6 @@ namespace UnityEngine
         public string tag { get => _tag; set { CheckTag(value); _tag = value; } }
         public bool CompareTag(string tag) { CheckTag(tag); return _tag == tag; }
         public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => new Scene(transform.root.gameObject.sceneData);
-        public GameObject gameObject => this;
 
         public void SetActive(bool value)
         {
@@ -285,7 +281,6 @@ namespace UnityEngine
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
@@ -358,8 +353,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) => Coroutine.Stop(this, routine);
-        public void StopAllCoroutines() => Coroutine.StopAll(this);
     }
 
     public class Transform : Component, IEnumerable
@@ -371,7 +364,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation;
@@ -391,12 +383,10 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -409,12 +399,8 @@ namespace UnityEngine
             l = Quaternion.Inverse(localRotation) * (l - localPosition);
             return new Vector3(l.x / localScale.x, l.y / localScale.y, l.z / localScale.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
         // "a/b" looks for child a, then its child b.
@@ -438,13 +424,11 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static bool isPlaying => true;
         internal static void Send(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Send(message?.ToString(), LogType.Log);
         public static void LogWarning(object message) => Application.Send(message?.ToString(), LogType.Warning);
         public static void LogError(object message) => Application.Send(message?.ToString(), LogType.Error);
         public static void LogException(Exception exception) => Application.Send(exception.ToString(), LogType.Exception);

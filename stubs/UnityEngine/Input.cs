@@ -18,7 +18,6 @@ namespace UnityEngine.InputSystem
         public string path { get; set; }
         public string overridePath { get; set; }
         public bool isComposite { get; set; }
-        public bool isPartOfComposite { get; set; }
         public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
     }
 
@@ -31,7 +30,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public InputActionType type { get; }
-        public InputActionMap actionMap { get; internal set; }
         public IReadOnlyList<InputBinding> bindings => _bindings.ToArray();
 
         public event Action<CallbackContext> started;
@@ -67,10 +65,6 @@ namespace UnityEngine.InputSystem
             internal CallbackContext(InputAction action, InputActionPhase phase) { this.action = action; this.phase = phase; }
             public InputAction action { get; }
             public InputActionPhase phase { get; }
-            public bool started => phase == InputActionPhase.Started;
-            public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
-            public bool ReadValueAsButton() => action != null && action.IsPressed();
         }
     }
 
@@ -80,8 +74,6 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputAction> list = new List<InputAction>();
         public string name { get; }
-        public InputActionAsset asset { get; internal set; }
-        public IReadOnlyList<InputAction> actions => list.ToArray();
         public InputActionMap(string name = null) { this.name = name; }
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
@@ -95,7 +87,6 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : Object
     {
         internal readonly List<InputActionMap> maps = new List<InputActionMap>();
-        public IReadOnlyList<InputActionMap> actionMaps => maps.ToArray();
 
         // "Map/Action" looks in that map; a bare name looks in every map.
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
@@ -116,14 +107,14 @@ namespace UnityEngine.InputSystem
     {
         public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
         {
-            var map = new InputActionMap(name) { asset = asset };
+            var map = new InputActionMap(name);
             asset.maps.Add(map);
             return map;
         }
 
         public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = InputActionType.Button, string binding = null)
         {
-            var action = new InputAction(name, type, binding) { actionMap = map };
+            var action = new InputAction(name, type, binding);
             map.list.Add(action);
             return action;
         }

@@ -61,41 +61,22 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
     }
 
     public sealed class Coroutine : YieldInstruction
     {
         private static readonly List<Coroutine> Running = new List<Coroutine>();
         private readonly MonoBehaviour _owner;
-        private readonly IEnumerator _routine;
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         private object _waiting;
         private int _yieldFrame;
         private float _resumeAt;
         internal bool done;
 
-        private Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _routine = routine; _stack.Push(routine); }
+        private Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _stack.Push(routine); }
 
         // The first part runs at once, up to its first yield, as in Unity.
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
@@ -107,7 +88,6 @@ namespace UnityEngine
         }
 
         internal void Stop() { done = true; Running.Remove(this); }
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine) { foreach (Coroutine c in Running.Where(c => c._owner == owner && c._routine == routine).ToArray()) c.Stop(); }
         internal static void StopAll(MonoBehaviour owner) { foreach (Coroutine c in Running.Where(c => ReferenceEquals(c._owner, owner)).ToArray()) c.Stop(); }
 
         internal static void Tick()
@@ -144,8 +124,7 @@ namespace UnityEngine
                 if (done) return;
                 if (!more) { _stack.Pop(); continue; }
                 object y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { _stack.Push(nested); continue; }
-                if (y is CustomYieldInstruction custom) { _stack.Push(custom); y = null; }
+                if (y is IEnumerator nested) { _stack.Push(nested); continue; }
                 _waiting = y;
                 _yieldFrame = Time.frameCount;
                 if (y is WaitForSeconds w) _resumeAt = Time.time + w.seconds;

@@ -19,11 +19,6 @@ namespace Unity.Netcode
 
     public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
-    public class NetworkConfig
-    {
-        public byte[] ConnectionData = Array.Empty<byte>();
-    }
-
     public class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;
@@ -31,11 +26,8 @@ namespace Unity.Netcode
 
         public static NetworkManager Singleton { get; private set; }
 
-        public NetworkConfig NetworkConfig { get; set; } = new NetworkConfig();
         public LogLevel LogLevel { get; set; } = LogLevel.Normal;
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public string DisconnectReason { get; private set; } = "";
@@ -57,15 +49,12 @@ namespace Unity.Netcode
 
         public struct ConnectionApprovalRequest
         {
-            public byte[] Payload;
             public ulong ClientNetworkId;
         }
 
         public class ConnectionApprovalResponse
         {
             public bool Approved;
-            public bool CreatePlayerObject;
-            public bool Pending;
             public string Reason;
         }
 
@@ -106,7 +95,6 @@ namespace Unity.Netcode
         private void Begin(bool server, ulong clientId)
         {
             IsServer = server;
-            IsClient = true;
             IsListening = true;
             LocalClientId = clientId;
             DisconnectReason = "";
@@ -118,7 +106,7 @@ namespace Unity.Netcode
 
         private void End()
         {
-            IsServer = IsClient = IsListening = false;
+            IsServer = IsListening = false;
             CustomMessagingManager = null;
             SpawnManager = null;
             SceneManager = null;
@@ -128,10 +116,10 @@ namespace Unity.Netcode
             Running.Remove(this);
         }
 
-        private ConnectionApprovalResponse Approve(ulong clientId, byte[] payload)
+        private ConnectionApprovalResponse Approve(ulong clientId)
         {
-            var request = new ConnectionApprovalRequest { ClientNetworkId = clientId, Payload = payload ?? Array.Empty<byte>() };
-            var response = new ConnectionApprovalResponse { Approved = ConnectionApprovalCallback == null, CreatePlayerObject = true };
+            var request = new ConnectionApprovalRequest { ClientNetworkId = clientId };
+            var response = new ConnectionApprovalResponse { Approved = ConnectionApprovalCallback == null };
             if (ConnectionApprovalCallback != null) As(this, () => ConnectionApprovalCallback(request, response));
             return response;
         }
@@ -141,7 +129,7 @@ namespace Unity.Netcode
             if (IsListening) return false;
             Begin(true, ServerClientId);
             _nextClientId = 1;
-            if (!Approve(ServerClientId, NetworkConfig.ConnectionData).Approved)
+            if (!Approve(ServerClientId).Approved)
             {
                 End();
                 return false;
@@ -158,7 +146,7 @@ namespace Unity.Netcode
             NetworkManager host = Running.FirstOrDefault(m => m != this && m.IsServer);
             if (host == null) return false;
             ulong id = host._nextClientId++;
-            ConnectionApprovalResponse response = host.Approve(id, NetworkConfig.ConnectionData);
+            ConnectionApprovalResponse response = host.Approve(id);
             if (!response.Approved)
             {
                 DisconnectReason = response.Reason ?? "";
@@ -173,18 +161,6 @@ namespace Unity.Netcode
             As(host, () => host.OnClientConnectedCallback?.Invoke(id));
             As(this, () => OnClientConnectedCallback?.Invoke(id));
             return true;
-        }
-
-        // The host disconnects one client, which is told why.
-        public void DisconnectClient(ulong clientId, string reason = null)
-        {
-            if (!IsServer) throw new InvalidOperationException("Only the server can disconnect clients.");
-            NetworkManager peer = _peers.FirstOrDefault(p => p.LocalClientId == clientId);
-            if (peer == null) return;
-            _peers.Remove(peer);
-            _clients.Remove(clientId);
-            peer.Dropped(reason);
-            As(this, () => OnClientDisconnectCallback?.Invoke(clientId));
         }
 
         private void Dropped(string reason)
@@ -228,7 +204,6 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager owner) { _owner = owner; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => SendNamedMessage(messageName, new[] { clientId }, messageStream, networkDelivery);
@@ -299,12 +274,8 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
@@ -392,9 +363,6 @@ namespace Unity.Netcode
             _maxSize = Math.Max(size, maxSize);
         }
 
-        public int Length => _bytes?.Count ?? 0;
-        public int MaxCapacity => _maxSize;
-
         private void Write(ReadOnlySpan<byte> bytes)
         {
             if (_bytes == null) throw new ObjectDisposedException(nameof(FastBufferWriter));
@@ -423,10 +391,8 @@ namespace Unity.Netcode
         private int _position;
 
         internal FastBufferReader(byte[] data) { _data = data; _position = 0; }
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator) : this(writer.ToArray()) { }
 
         public int Length => _data?.Length ?? 0;
-        public int Position => _position;
 
         private ReadOnlySpan<byte> Take(int count)
         {

@@ -23,9 +23,7 @@ namespace UnityEngine
         private ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
         private float _radius = 1f;
 
-        public bool isPlaying => _playing;
         public bool isEmitting => _playing && _emitting;
-        public bool isStopped => !_playing;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);

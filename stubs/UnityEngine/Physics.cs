@@ -12,36 +12,16 @@ namespace UnityEngine
     [Flags]
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
-    public struct LayerMask
-    {
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
-    }
-
     public struct Bounds
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public bool Contains(Vector3 point)
         {
             Vector3 lo = min, hi = max;
             return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-        }
-        public bool Intersects(Bounds other)
-        {
-            Vector3 a = min, b = max, c = other.min, d = other.max;
-            return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z;
         }
         public Vector3 ClosestPoint(Vector3 point)
         {
@@ -65,7 +45,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.GetComponent<Rigidbody>() : null;
     }
 
     public class Collider : Component
@@ -94,32 +73,8 @@ namespace UnityEngine
         internal override Bounds WorldBounds() => LocalBoxToWorld(center, size);
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-        public float height = 2f;
-        // 0 along X, 1 along Y, 2 along Z.
-        public int direction = 1;
-        internal override Bounds WorldBounds()
-        {
-            float d = radius * 2f, len = Math.Max(height, d);
-            return LocalBoxToWorld(center, direction == 0 ? new Vector3(len, d, d) : direction == 2 ? new Vector3(d, d, len) : new Vector3(d, len, d));
-        }
-    }
-
     // No mesh data here: its box is the object's own position.
-    public class MeshCollider : Collider
-    {
-        public bool convex;
-    }
-
-    public class Rigidbody : Component
-    {
-        public bool isKinematic;
-        public bool useGravity = true;
-        public Vector3 velocity;
-    }
+    public class MeshCollider : Collider { }
 
     public class CharacterController : Collider
     {
@@ -127,9 +82,7 @@ namespace UnityEngine
         public float radius = 0.5f;
         public float height = 2f;
         public float stepOffset = 0.3f;
-        public float skinWidth = 0.08f;
         public CollisionFlags collisionFlags { get; private set; }
-        public bool isGrounded => (collisionFlags & CollisionFlags.Below) != 0;
 
         internal override Bounds WorldBounds() => BoundsAt(transform.position);
 

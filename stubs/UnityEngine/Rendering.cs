@@ -34,12 +34,6 @@ namespace UnityEngine
             set { sharedMaterials = value; _ownCopies = true; }
         }
 
-        public Material material
-        {
-            get { OwnCopies(); return _materials.Length > 0 ? _materials[0] : null; }
-            set { sharedMaterial = value; _ownCopies = true; }
-        }
-
         private void OwnCopies()
         {
             if (_ownCopies) return;
@@ -51,8 +45,6 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-
-    public class SkinnedMeshRenderer : Renderer { }
 
     public sealed class Mesh : Object
     {
@@ -103,17 +95,12 @@ namespace UnityEngine
             _colors = new Dictionary<string, Color>(source._colors);
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string name) => shader != null && shader.Declares(name);
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : shader != null ? shader.Default(name) : default;
         public void SetColor(string name, Color value) => _colors[name] = value;
     }
 
-    public class Light : Behaviour
-    {
-        public float intensity = 1f;
-        public Color color = Color.white;
-    }
+    public class Light : Behaviour { }
 
     public class Camera : Behaviour { }
 

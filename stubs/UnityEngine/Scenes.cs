@@ -11,8 +11,6 @@ namespace UnityEngine.SceneManagement
 
     internal sealed class SceneData
     {
-        private static int _nextHandle;
-        public readonly int handle = ++_nextHandle;
         public string name, path;
         public bool loaded;
     }
@@ -24,10 +22,6 @@ namespace UnityEngine.SceneManagement
         public string name => _data?.name;
         public string path => _data?.path;
         public bool isLoaded => _data != null && _data.loaded;
-        public int handle => _data?.handle ?? 0;
-        public int buildIndex => SceneUtility.GetBuildIndexByScenePath(path);
-        public bool IsValid() => _data != null;
-        public GameObject[] GetRootGameObjects() { SceneData d = _data; return GameObject.All.Where(g => g.transform.parent == null && g.sceneData == d).ToArray(); }
     }
 
     public static class SceneManager
@@ -51,7 +45,6 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => Loaded.Count;
         public static Scene GetSceneAt(int index) => new Scene(Loaded[index]);
-        public static Scene GetActiveScene() => new Scene(ActiveScene);
 
         // Takes a scene name, or a path for a scene outside the build list (as from an asset bundle).
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
@@ -70,12 +63,6 @@ namespace UnityEngine.SceneManagement
             try { if (SceneContents.TryGetValue(data.name, out Action build)) build(); }
             finally { if (mode == LoadSceneMode.Additive) _active = before; }
             sceneLoaded?.Invoke(new Scene(data), mode);
-        }
-
-        public static void UnloadScene(string sceneName)
-        {
-            SceneData data = Loaded.FirstOrDefault(s => s.name == sceneName || s.path == sceneName);
-            if (data != null) Unload(data);
         }
 
         private static void Unload(SceneData data)
