@@ -8,7 +8,7 @@ using Xunit;
 
 // One game per test process, as in the game: the plug-in and every mod stand-in load once through
 // the loader from a temporary BepInEx folder, and the first scene load installs every fix.
-public sealed class Game : IDisposable
+public sealed class Game
 {
     public static string PluginsBuilt => Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
     public string Root { get; } = NewRoot();
@@ -52,7 +52,6 @@ public sealed class Game : IDisposable
         return File.ReadAllText(Path.Combine(root, "LogOutput.log"));
     }
 
-    public void Dispose() { }
 }
 
 [CollectionDefinition("game")]

@@ -110,6 +110,14 @@ public static class GameScenes
         return jetpack;
     }
 
+    // A child part of a game object, made when the object wakes without it.
+    internal static T Part<T>(this Component owner, string partName) where T : Component
+    {
+        var go = new GameObject(partName);
+        go.transform.SetParent(owner.transform, false);
+        return go.AddComponent<T>();
+    }
+
     private static T Make<T>() where T : Component
     {
         return new GameObject(typeof(T).Name).AddComponent<T>();

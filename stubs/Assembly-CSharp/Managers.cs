@@ -298,22 +298,15 @@ public class HUDManager : NetworkBehaviour
     public void Awake()
     {
         Instance = this;
-        if (dialogueBoxAnimator == null) dialogueBoxAnimator = Part<Animator>("DialogueBox");
-        if (dialogueBoxText == null) dialogueBoxText = Part<TextMeshProUGUI>("DialogueText");
-        if (gasHelmetAnimator == null) gasHelmetAnimator = Part<Animator>("GasHelmet");
-        if (gameOverAnimator == null) gameOverAnimator = Part<Animator>("GameOverScreen");
-        if (audioListenerLowPass == null) audioListenerLowPass = Part<AudioLowPassFilter>("AudioListener");
-        if (holdingTwoHandedItem == null) holdingTwoHandedItem = Part<TextMeshProUGUI>("HoldingTwoHanded");
-        if (spectatorTipText == null) spectatorTipText = Part<TextMeshProUGUI>("SpectatorTip");
-        if (tipsPanelHeader == null) tipsPanelHeader = Part<TextMeshProUGUI>("TipHeader");
-        if (tipsPanelBody == null) tipsPanelBody = Part<TextMeshProUGUI>("TipBody");
-    }
-
-    private T Part<T>(string partName) where T : Component
-    {
-        var go = new GameObject(partName);
-        go.transform.SetParent(transform, false);
-        return go.AddComponent<T>();
+        if (dialogueBoxAnimator == null) dialogueBoxAnimator = this.Part<Animator>("DialogueBox");
+        if (dialogueBoxText == null) dialogueBoxText = this.Part<TextMeshProUGUI>("DialogueText");
+        if (gasHelmetAnimator == null) gasHelmetAnimator = this.Part<Animator>("GasHelmet");
+        if (gameOverAnimator == null) gameOverAnimator = this.Part<Animator>("GameOverScreen");
+        if (audioListenerLowPass == null) audioListenerLowPass = this.Part<AudioLowPassFilter>("AudioListener");
+        if (holdingTwoHandedItem == null) holdingTwoHandedItem = this.Part<TextMeshProUGUI>("HoldingTwoHanded");
+        if (spectatorTipText == null) spectatorTipText = this.Part<TextMeshProUGUI>("SpectatorTip");
+        if (tipsPanelHeader == null) tipsPanelHeader = this.Part<TextMeshProUGUI>("TipHeader");
+        if (tipsPanelBody == null) tipsPanelBody = this.Part<TextMeshProUGUI>("TipBody");
     }
 
     public void Start()

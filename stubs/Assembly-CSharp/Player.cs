@@ -102,18 +102,11 @@ namespace GameNetcodeStuff
             if (statusEffectAudio == null) statusEffectAudio = gameObject.AddComponent<AudioSource>();
             if (gameplayCamera == null)
             {
-                gameplayCamera = Part<Camera>("PlayerEye");
+                gameplayCamera = this.Part<Camera>("PlayerEye");
                 gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             }
-            if (helmetLight == null) helmetLight = Part<Light>("HelmetLight");
-            if (mapRadarDotAnimator == null) mapRadarDotAnimator = Part<Animator>("MapDot");
-        }
-
-        private T Part<T>(string partName) where T : Component
-        {
-            var go = new GameObject(partName);
-            go.transform.SetParent(transform, false);
-            return go.AddComponent<T>();
+            if (helmetLight == null) helmetLight = this.Part<Light>("HelmetLight");
+            if (mapRadarDotAnimator == null) mapRadarDotAnimator = this.Part<Animator>("MapDot");
         }
 
         public void Start()
