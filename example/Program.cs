@@ -9,13 +9,14 @@ using UnityEngine.SceneManagement;
 
 public static class Start
 {
-    // The plug-ins load as the game starts; the first scene load installs the fixes.
+    // The plug-ins load as the game starts; the first scene load (the launch options) installs the fixes.
     public static void Boot(string bepInExRoot)
     {
         Paths.SetRoot(bepInExRoot);
         File.Delete(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
         GameScenes.Register();
         Chainloader.Start();
+        SceneManager.LoadScene("InitSceneLaunchOptions");
         SceneManager.LoadScene("MainMenu");
     }
 

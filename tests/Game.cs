@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using BepInEx.Bootstrap;
+using GeneralModFixes;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -14,14 +18,27 @@ public sealed class Game
     public string Root { get; } = NewRoot();
     public string LogFile => Path.Combine(Root, "LogOutput.log");
     public string Log => File.ReadAllText(LogFile);
+    // The assemblies loaded after the early plug-in woke.
+    public static readonly List<string> LoadedAfterEarly = new List<string>();
 
     public Game()
     {
         // The plug-in's assembly is the one the tests see, so the loader takes it rather than a copy.
         _ = typeof(GeneralModFixes.Plugin).Assembly;
+        AppDomain.CurrentDomain.AssemblyLoad += (_, e) =>
+        {
+            if (Chainloader.PluginInfos.TryGetValue(EarlyPlugin.Guid, out var early) && early.Instance != null) LoadedAfterEarly.Add(e.LoadedAssembly.GetName().Name);
+        };
+        // Two mods' hooks on the main menu waking, the first of which throws.
+        var menu = new Harmony("test.menu");
+        menu.Patch(AccessTools.Method(typeof(MenuManager), "Awake"), postfix: new HarmonyMethod(typeof(Game), nameof(MenuHookThrows)));
+        menu.Patch(AccessTools.Method(typeof(MenuManager), "Awake"), postfix: new HarmonyMethod(typeof(Game), nameof(MenuHookLogs)));
         Start.Boot(Root);
         Frames.Step(5);
     }
+
+    private static void MenuHookThrows() => throw new InvalidOperationException("menu hook failed");
+    private static void MenuHookLogs() => BepInEx.Logging.Logger.CreateLogSource("Menu mod").LogInfo("menu hook ran");
 
     // A BepInEx folder holding the built plug-ins, less the ones named, with config lines written first.
     public static string NewRoot(string[] without = null, string config = null)

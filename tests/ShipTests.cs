@@ -159,6 +159,9 @@ public class ShipTests
         const string error = "TestAccount666.ShipWindows (HUDManager.Awake) crashed during startup";
         Assert.Single(Regex.Matches(log, Regex.Escape(error)));
         Assert.True(log.IndexOf("Enemy spectating added to the HUD.") > log.IndexOf(error), log);
+        // The first menu wakes after the fixes installed: a throwing hook on it is contained and the next one runs.
+        int menuError = _game.Log.IndexOf("test.menu (MenuManager.Awake) crashed during startup");
+        Assert.True(menuError >= 0 && _game.Log.IndexOf("menu hook ran") > menuError, _game.Log);
 
         // Rounds without a ship: 2 Story Ship's hooks on StartOfRound and on build mode (a bool one) throw.
         SceneManager.LoadScene("SampleSceneRelay");

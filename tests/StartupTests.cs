@@ -19,6 +19,8 @@ public class StartupTests
         int early = log.IndexOf("Loading [Optional Fixes & Addons (early)");
         int main = log.IndexOf("Loading [Optional Fixes & Addons 1.0.4]");
         Assert.True(early >= 0 && main > early, log);
+        // The mods the early plug-in mends load in their turn, after it woke (and are mended: their own tests).
+        Assert.Subset(Game.LoadedAfterEarly.ToHashSet(), new[] { "SlugcatPlayermodel", "TwoStoryShip", "VeryLateCompany" }.ToHashSet());
 
         string config = File.ReadAllText(Path.Combine(_game.Root, "config", Plugin.Guid + ".cfg"));
         foreach (Fix f in Plugin.Fixes)

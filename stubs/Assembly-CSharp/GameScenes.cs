@@ -85,6 +85,7 @@ public static class GameScenes
         SceneUtility.BuildScenePaths = new List<string>
         {
             "Assets/Scenes/InitScene.unity",
+            "Assets/Scenes/InitSceneLaunchOptions.unity",
             "Assets/Scenes/MainMenu.unity",
             "Assets/Scenes/SampleSceneRelay.unity",
             "Assets/Scenes/Level1Experimentation.unity",

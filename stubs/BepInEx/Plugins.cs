@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx mod loader: plug-in attributes, BaseUnityPlugin, Paths, PluginInfo and
-// the Chainloader that loads every plug-in DLL under the plugins folder.
+// the Chainloader that finds the plug-ins under the plugins folder and loads each in its turn.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using Mono.Cecil;
 using UnityEngine;
 
 namespace BepInEx
@@ -95,24 +96,26 @@ namespace BepInEx.Bootstrap
             Application.logMessageReceived += (text, _, type) => unityLog.Log(
                 type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, text);
 
-            var found = new Dictionary<string, (Type Type, PluginInfo Info)>();
+            // The plug-ins' types and attributes are read from the files without loading them.
+            var found = new Dictionary<string, (string Assembly, string Type, PluginInfo Info)>();
             foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
             {
-                Assembly asm;
                 try
                 {
-                    string name = AssemblyName.GetAssemblyName(dll).Name;
-                    asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(dll);
+                    using var asm = AssemblyDefinition.ReadAssembly(dll);
+                    foreach (TypeDefinition t in asm.MainModule.GetTypes())
+                    {
+                        if (t.IsAbstract || !t.IsClass) continue;
+                        var meta = t.CustomAttributes.FirstOrDefault(a => a.AttributeType.FullName == typeof(BepInPlugin).FullName);
+                        if (meta == null || found.ContainsKey(Arg(meta, 0))) continue;
+                        var deps = t.CustomAttributes.Where(a => a.AttributeType.FullName == typeof(BepInDependency).FullName)
+                            .Select(a => new BepInDependency(Arg(a, 0), (BepInDependency.DependencyFlags)(int)a.ConstructorArguments[1].Value))
+                            .ToList();
+                        var info = new PluginInfo { Metadata = new BepInPlugin(Arg(meta, 0), Arg(meta, 1), Arg(meta, 2)), Dependencies = deps, Location = dll };
+                        found[info.Metadata.GUID] = (asm.Name.Name, t.FullName.Replace('/', '+'), info);
+                    }
                 }
-                catch (Exception e) { Log.LogError("Could not load " + dll + ": " + e.Message); continue; }
-                foreach (Type t in SafeTypes(asm))
-                {
-                    if (!typeof(BaseUnityPlugin).IsAssignableFrom(t) || t.IsAbstract) continue;
-                    var meta = (BepInPlugin)t.GetCustomAttributes(typeof(BepInPlugin), false).FirstOrDefault();
-                    if (meta == null || found.ContainsKey(meta.GUID)) continue;
-                    var deps = t.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>().ToList();
-                    found[meta.GUID] = (t, new PluginInfo { Metadata = meta, Dependencies = deps, Location = dll });
-                }
+                catch (Exception e) { Log.LogError("Could not load " + dll + ": " + e.Message); }
             }
             Log.LogMessage(found.Count + " plugins to load");
 
@@ -131,11 +134,19 @@ namespace BepInEx.Bootstrap
             UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
             foreach (string guid in order)
             {
-                var (type, info) = found[guid];
+                var (asmName, typeName, info) = found[guid];
                 var missing = info.Dependencies.FirstOrDefault(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !PluginInfos.ContainsKey(d.DependencyGUID));
                 if (missing != null) { Log.LogError($"Could not load [{info}] because it has a missing dependency: {missing.DependencyGUID}"); continue; }
                 PluginInfos[guid] = info;
                 Log.LogInfo($"Loading [{info}]");
+                // The plug-in's assembly loads in its turn: the one already loaded under its name, or its file.
+                Type type;
+                try
+                {
+                    Assembly asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == asmName) ?? Assembly.LoadFrom(info.Location);
+                    type = asm.GetType(typeName, true);
+                }
+                catch (Exception e) { Log.LogError($"Error loading [{info}] : {e.Message}"); continue; }
                 var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(type);
                 if (plugin.awakeError != null) Log.LogError($"Error loading [{info}] : {plugin.awakeError.Message}");
                 else info.Instance = plugin;
@@ -143,9 +154,6 @@ namespace BepInEx.Bootstrap
             Log.LogMessage("Chainloader startup complete");
         }
 
-        private static IEnumerable<Type> SafeTypes(Assembly a)
-        {
-            try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
-        }
+        private static string Arg(CustomAttribute a, int i) => (string)a.ConstructorArguments[i].Value;
     }
 }
