@@ -94,20 +94,19 @@ public class JailbirdFeelTests : IDisposable
         Assert.Equal(1f, Scale(), 2);
 
         j.EquipItem();
-        var jump = InputSystem.actions.FindAction("Jump");
         Scan.SetPressed(true);
         Frames.Run(1f);
-        jump.SetPressed(true);
+        Jump.SetPressed(true);
         Frames.Step();
-        jump.SetPressed(false);
+        Jump.SetPressed(false);
         Assert.False(Me.isJumping);
-        Me.CalculateSmoothLookingInput(new Vector2(8, 0));
+        Me.smoothLookInput = true; Turn(8);
         Assert.Equal(1f, Me.transform.localEulerAngles.y, 3); // (0 + 8 / 4) / 2
         Scan.SetPressed(false);
         Frames.Step();
-        jump.SetPressed(true);
+        Jump.SetPressed(true);
         Frames.Step();
-        jump.SetPressed(false);
+        Jump.SetPressed(false);
         Assert.True(Me.isJumping);
     }
 

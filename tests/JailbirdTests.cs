@@ -30,6 +30,7 @@ public class JailbirdTests : IDisposable
     private NetworkManager _net;
     private PlayerControllerB _me;
     internal static InputAction Scan => InputSystem.actions.FindAction("PingScan");
+    internal static InputAction Jump => InputSystem.actions.FindAction("Jump");
     internal static Item Jailbird { get { var p = BepInEx.Bootstrap.Chainloader.PluginInfos["com.github.jbauthor.LCJailbird"].Instance; return (Item)p.GetType().GetField("jailbirdItem").GetValue(p); } }
 
     public JailbirdTests(Game game) { _game = game; Land(); }
@@ -93,6 +94,7 @@ public class JailbirdTests : IDisposable
     internal static void Swing(JailbirdItem j) { j.ItemActivate(true); Frames.Run(0.6f); }
     internal static void Charge(float hold = 2.6f, float after = 0.5f) { Scan.SetPressed(true); Frames.Run(hold); Scan.SetPressed(false); Frames.Run(after); }
     private int Hurt(int damage) { int before = _me.health; _me.DamagePlayer(damage); return before - _me.health; }
+    internal static void Turn(float x) { var l = InputSystem.actions.FindAction("Look"); l.SetValue(new Vector2(x, 0)); Frames.Step(); l.SetValue(Vector2.zero); }
     internal static GameObject Wall() => Box(new Vector3(0, 1, 1.5f), new Vector3(3, 2, 1), 8, "Wood");
 
     [Fact]
@@ -168,13 +170,12 @@ public class JailbirdTests : IDisposable
         Scan.SetPressed(true);
         Frames.Run(1f);
         Assert.Equal(2.3f, _me.movementSpeed, 3);
-        InputSystem.actions.FindAction("Jump").SetPressed(true);
-        Frames.Step();
+        Jump.SetPressed(true);
+        Turn(8);
         Assert.False(_me.isJumping);
-        InputSystem.actions.FindAction("Jump").SetPressed(false);
-        _me.CalculateNormalLookingInput(new Vector2(8, 0));
+        Jump.SetPressed(false);
         Assert.Equal(2f, _me.transform.localEulerAngles.y, 3);
-        _me.CalculateNormalLookingInput(new Vector2(-8, 0));
+        Turn(-8);
         Scan.SetPressed(false); // let go before it is charged: nothing
         Frames.Run(1f);
         Assert.Equal(4.6f, _me.movementSpeed, 3);

@@ -18,6 +18,7 @@ public static class GameScenes
             var movement = actions.AddActionMap("Movement");
             movement.AddAction("Jump", binding: "<Keyboard>/space");
             movement.AddAction("Sprint", binding: "<Keyboard>/leftShift");
+            movement.AddAction("Look", InputActionType.Value, "<Mouse>/delta");
             movement.AddAction("ActivateItem", binding: "<Mouse>/leftButton");
             movement.AddAction("PingScan", binding: "<Mouse>/rightButton");
             InputSystem.actions = actions;

@@ -50,6 +50,8 @@ namespace GameNetcodeStuff
         public bool disableMoveInput;
         public bool disableLookInput;
         public bool disableInteract;
+        // The player's setting: looking eases toward the input instead of following it at once.
+        public bool smoothLookInput;
         public bool isInElevator;
         public bool isInHangarShipRoom;
         public bool isInsideFactory;
@@ -119,8 +121,8 @@ namespace GameNetcodeStuff
             return GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this;
         }
 
-        // The local player's keys sprint and jump. Stamina drains while sprinting and comes back
-        // at half that rate; outside forces move the player for this frame.
+        // The local player's keys sprint and jump, and the mouse looks. Stamina drains while
+        // sprinting and comes back at half that rate; outside forces move the player for this frame.
         public void Update()
         {
             if (isPlayerDead || !isPlayerControlled)
@@ -135,6 +137,12 @@ namespace GameNetcodeStuff
                 bool held = jump != null && jump.IsPressed();
                 if (held && !jumpHeld) Jump_performed(default);
                 jumpHeld = held;
+                var look = InputSystem.actions?.FindAction("Look");
+                if (look != null)
+                {
+                    if (smoothLookInput) CalculateSmoothLookingInput(look.ReadValue<Vector2>());
+                    else CalculateNormalLookingInput(look.ReadValue<Vector2>());
+                }
             }
             float step = Time.deltaTime / sprintTime;
             sprintMeter = Mathf.Clamp01(isSprinting ? sprintMeter - step : sprintMeter + step * 0.5f);

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Input System (UnityEngine.InputSystem): project-wide action assets, action
 // maps, actions with bindings, and control paths made readable. No devices: whoever plays presses
-// an action with SetPressed, which raises its started/performed/canceled callbacks.
+// an action with SetPressed, which raises its started/performed/canceled callbacks, or gives it a
+// value (a mouse's movement) with SetValue.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,6 +28,7 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputBinding> _bindings = new List<InputBinding>();
         private bool _pressed;
+        private object _value;
 
         public string name { get; }
         public InputActionType type { get; }
@@ -46,6 +48,12 @@ namespace UnityEngine.InputSystem
         internal void Bind(InputBinding binding) => _bindings.Add(binding);
 
         public bool IsPressed() => _pressed;
+
+        // The value last set, or the type's default (zero) when none of that type was.
+        public TValue ReadValue<TValue>() where TValue : struct => _value is TValue v ? v : default;
+
+        // The host's input: the value holds until it is set again.
+        public void SetValue<TValue>(TValue value) where TValue : struct => _value = value;
 
         // The host's input: pressing raises started and performed, letting go raises canceled.
         public void SetPressed(bool pressed)
