@@ -103,6 +103,8 @@ public class ShipTests
         // The build ran without 2 Story Ship's hook, and this plug-in's hook on it stayed.
         Assert.DoesNotContain("TypeInitializationException", log);
         Assert.Contains("put the ship's normal walls and floor back", log);
+        // Without 2 Story Ship at all, ShipWindows builds its windows as the HUD wakes.
+        Assert.DoesNotContain("ShipWindows (HUDManager.Awake) crashed", Game.RunStart(Game.NewRoot(without: new[] { "TwoStoryShip" })));
     }
 
     [Fact]

@@ -36,12 +36,13 @@ public static class GameScenes
 
         SceneManager.SceneContents["SampleSceneRelay"] = () =>
         {
-            Make<HUDManager>();
-            // The ship: its inner hull holds the floor's mesh and the walls' collider.
+            // The ship: its inner hull holds the floor's mesh and the walls' collider. Nothing on it
+            // wakes, and like every object of a Unity scene it is there before the HUD wakes.
             var ship = new GameObject("HangarShip");
             var hull = new GameObject("ShipInside", typeof(MeshRenderer), typeof(MeshCollider));
             hull.transform.SetParent(ship.transform, false);
             hull.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "ShipHull" };
+            Make<HUDManager>();
             // Unity fills a component's fields before it wakes up.
             var roundObject = new GameObject("StartOfRound");
             roundObject.SetActive(false);

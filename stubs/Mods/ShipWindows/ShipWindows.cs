@@ -1,5 +1,6 @@
-// Stand-in for ShipWindows: builds the ship's windows from a HUDManager.Awake hook and leaves
-// windowManager null when that build fails, so its shutter toggle then throws.
+// Stand-in for ShipWindows: builds the ship's windows from a HUDManager.Awake hook, on the ship it
+// finds in the scene by name, and leaves windowManager null when that build fails, so its shutter
+// toggle then throws.
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
@@ -48,14 +49,16 @@ namespace ShipWindows
         public readonly List<MeshRenderer> windows = new List<MeshRenderer>();
         public bool shuttersClosed;
 
-        // Three windows in the ship's wall, in the bundle's glass unless given other materials.
+        // Three windows in the ship's wall, in the bundle's glass unless given other materials. The ship
+        // is looked up in the scene, as StartOfRound may not be awake yet when the HUD is.
         public void BuildWindows()
         {
+            Transform ship = GameObject.Find("HangarShip").transform;
             Material[] look = materials ?? new[] { ShipWindows.mainAssetBundle.LoadAsset<Material>(ShipWindows.GlassPath) };
             for (int i = 0; i < 3; i++)
             {
                 var window = new GameObject("ShipWindow" + i).AddComponent<MeshRenderer>();
-                window.transform.SetParent(StartOfRound.Instance.elevatorTransform, false);
+                window.transform.SetParent(ship, false);
                 window.transform.localPosition = new Vector3(-3f + 3f * i, height + 2f, -6f);
                 window.sharedMaterials = look;
                 windows.Add(window);
