@@ -27,14 +27,13 @@ public class JailbirdFeelTests : IDisposable
     private static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
     private static PlayerControllerB Seat(int i) => StartOfRound.Instance.allPlayerScripts[i];
 
-    // The ship's scene, hosted and landed, with a floor; the empty seats stand aside.
+    // The ship's scene, hosted and landed on the moon's ground; the empty seats stand aside.
     public JailbirdFeelTests(Game game)
     {
         _game = game;
         _host = Peers.Host();
         Aside();
         StartOfRound.Instance.StartGame();
-        Box(new Vector3(0, -0.5f, 0), new Vector3(400, 1, 400), 8, "Concrete");
         Frames.Run(10.1f);
     }
 

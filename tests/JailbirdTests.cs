@@ -37,7 +37,7 @@ public class JailbirdTests : IDisposable
 
     public void Dispose() { Scan.SetPressed(false); _net.Shutdown(); Object.Destroy(_net.gameObject); Frames.Step(); }
 
-    // The ship's scene with a host, landed, with a floor; every protection window lapsed.
+    // The ship's scene with a host, landed on the moon's ground; every protection window lapsed.
     private void Land()
     {
         _net?.Shutdown();
@@ -48,7 +48,6 @@ public class JailbirdTests : IDisposable
         _me = GameNetworkManager.Instance.localPlayerController;
         foreach (var p in StartOfRound.Instance.allPlayerScripts) if (p != _me) p.TeleportPlayer(new Vector3(-50, 0, -3f * p.playerClientId));
         StartOfRound.Instance.StartGame();
-        Box(new Vector3(0, -0.5f, 0), new Vector3(400, 1, 400), 8, "Concrete");
         Frames.Run(10.1f);
     }
 

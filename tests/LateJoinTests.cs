@@ -1,10 +1,10 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using GameNetcodeStuff;
 using GeneralModFixes.Fixes;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.AI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -13,42 +13,19 @@ using Object = UnityEngine.Object;
 public class LateJoinTests : IDisposable
 {
     private readonly Game _game;
-    private GameObject _moon;
     public LateJoinTests(Game game) { _game = game; }
-    public void Dispose() { Peers.End(); if (_moon != null) Object.DestroyImmediate(_moon); }
+    public void Dispose() => Peers.End();
 
     private static StartOfRound Round => StartOfRound.Instance;
     private static PlayerControllerB Player(int seat) => Round.allPlayerScripts[seat];
 
-    // The moon's ground (top at y 0) and its dropship, whose landing spot is `height` above the
-    // ground 30 m from the ship at the origin; and the ship's bounds around its spawn positions.
-    private ItemDropship Moon(float height = 1f)
+    // Lands on the current moon and gives its dropship (none on the Company's), once the post-leave
+    // cooldown of an earlier test's dropship ran out (the plug-in's statics last the process).
+    private static ItemDropship Land()
     {
-        _moon = new GameObject("Moon");
-        var ground = Part<BoxCollider>("Ground", _moon, Vector3.zero);
-        ground.center = new Vector3(0f, -0.5f, 0f);
-        ground.size = new Vector3(200f, 1f, 200f);
-        var bounds = Part<BoxCollider>("ShipBounds", _moon, Vector3.zero);
-        bounds.isTrigger = true;
-        bounds.center = new Vector3(2f, 1f, 0f);
-        bounds.size = new Vector3(8f, 3f, 4f);
-        Round.shipBounds = Round.shipInnerRoomBounds = bounds;
-        var container = Part<Transform>("ItemShipAnimContainer", _moon, new Vector3(30f, 0f, 0f)).gameObject;
-        Part<Transform>("ItemShipLandingPosition", container, new Vector3(0f, height, 0f));
-        var ship = Part<NavMeshObstacle>("ItemShip", container, new Vector3(0f, 40f, 0f));
-        ship.size = new Vector3(4f, 3f, 6f);   // 3 m half: people stand 5 m out
-        var dropship = ship.gameObject.AddComponent<ItemDropship>();
-        // The post-leave cooldown of an earlier test's dropship runs out (the plug-in's statics last the process).
+        Round.StartGame();
         Frames.Run(12.1f);
-        return dropship;
-    }
-
-    private static T Part<T>(string name, GameObject parent, Vector3 at) where T : Component
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        go.transform.localPosition = at;
-        return go.GetComponent<T>() ?? go.AddComponent<T>();
+        return Object.FindObjectOfType<ItemDropship>();
     }
 
     // A joiner reports its level built (a server rpc, run on the host).
@@ -61,8 +38,7 @@ public class LateJoinTests : IDisposable
     {
         Peers.Host();
         var hud = HUDManager.Instance;
-        var dropship = Moon();
-        Round.StartGame();
+        var dropship = Land();
         var (first, second) = (Peers.Join(), Peers.Join());
         hud.ReadDialogue(new[] { new DialogueSegment { bodyText = "Quota", waitTime = 4f } });
         int mark = _game.Log.Length;
@@ -111,19 +87,27 @@ public class LateJoinTests : IDisposable
         Assert.Equal("Host only, in a game.", LateJoinDropship.TestDropOff());
         host.SetSingleton();
         Assert.Equal("Only while landed on a moon.", LateJoinDropship.TestDropOff());
+        Round.currentLevel = Round.levels.Last();   // the Company's
         Round.StartGame();
         Assert.Equal("This moon has no dropship.", LateJoinDropship.TestDropOff());
-        var dropship = Moon(height: 8f);   // too high above the ground for the navmesh: the ground is found below
+        Round.ShipLeave();
+        Frames.Run(8.1f);
+        Round.currentLevel = Round.levels[0];
+        var dropship = Land();
+        // Too high above the ground for the navmesh: the ground is found below.
+        dropship.transform.parent.Find("ItemShipLandingPosition").localPosition = new Vector3(0f, 8f, 0f);
         Assert.StartsWith("Die first", LateJoinDropship.TestDropOff());
 
         Player(0).KillPlayer(Vector3.zero);
+        Assert.True(Player(0).hasBegunSpectating);
         Assert.Equal("Queued: the dropship will come and drop you off.", LateJoinDropship.TestDropOff());
         Terminal.Instance.orderedVehicleFromTerminal = 2;
         Frames.Run(20.5f);
         Assert.True(dropship.deliveringVehicle);
         Frames.Run(10f);
         Assert.False(dropship.shipLanded);
-        Assert.False(Player(0).isPlayerDead);
+        Assert.False(Player(0).isPlayerDead || Player(0).hasBegunSpectating);   // its own screen too
+        Assert.Equal("", HUDManager.Instance.spectatorTipText.text);
         Near(new Vector3(25f, 0.1f, 0f), Player(0).transform.position);
     }
 
@@ -131,8 +115,7 @@ public class LateJoinTests : IDisposable
     public void WhileSomeoneWaitsTheAutomaticLeaveIsHeldButMidnightTakesThemInTheShip()
     {
         Peers.Host();
-        Moon();
-        Round.StartGame();
+        Land();
         Built(Peers.Join());
         Frames.Run(2.1f);
         Player(0).KillPlayer(Vector3.zero);   // the last one alive
@@ -144,7 +127,7 @@ public class LateJoinTests : IDisposable
         Assert.True(Round.shipIsLeaving);
         Assert.False(Player(1).isPlayerDead);
         Near(Round.playerSpawnPositions[1].position, Player(1).transform.position);
-        Assert.True(Player(1).isInHangarShipRoom);
+        Assert.True(Player(1).isInElevator && Player(1).isInHangarShipRoom);
         string log = _game.Log.Substring(mark);
         Assert.Contains("Late joiners: ship is leaving before the dropship came, putting them in the ship.", log);
         Assert.Contains("Player #1 is in the ship.", log);
@@ -154,9 +137,8 @@ public class LateJoinTests : IDisposable
     public void LeaversAreForgottenSilentJoinersPlayAndTwoMinutesWithoutTheDropshipPutsWaitersInTheShip()
     {
         Peers.Host();
-        var dropship = Moon();
+        var dropship = Land();
         dropship.descentTime = 200f;   // it won't be down within two minutes
-        Round.StartGame();
         var waits = Peers.Join();
         var silent = new GameObject("Joiner").AddComponent<NetworkManager>();   // without the plug-in: never told to spectate
         silent.StartClient();
@@ -182,18 +164,18 @@ public class LateJoinTests : IDisposable
     public void JoinsStandWhenTheMoonHasNoDropshipOrTheShipLeavesBeforeTheyAreReady()
     {
         Peers.Host();
+        Round.currentLevel = Round.levels.Last();   // the Company's
         Round.StartGame();
         var (first, second) = (Peers.Join(), Peers.Join());
         int mark = _game.Log.Length;
         Built(first);
         Frames.Run(2.1f);
-        Assert.Contains("Late joiner: this moon has no dropship, they join in the ship.", _game.Log.Substring(mark));
-
-        Moon();
         Built(second);
         Round.ShipLeave();
         Frames.Run(2.1f);
         Assert.False(Player(1).isPlayerDead || Player(2).isPlayerDead);
+        // The first is told of the moon, the second is not asked once the ship leaves.
+        Assert.Single(Regex.Matches(_game.Log.Substring(mark), "Late joiner: this moon has no dropship, they join in the ship."));
         Assert.DoesNotContain("spectating until", _game.Log.Substring(mark));
     }
 }

@@ -3,7 +3,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
+using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 
@@ -42,6 +44,9 @@ public static class GameScenes
             var hull = new GameObject("ShipInside", typeof(MeshRenderer), typeof(MeshCollider));
             hull.transform.SetParent(ship.transform, false);
             hull.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "ShipHull" };
+            // The ship's bounds and its inner room's, around the spawn positions.
+            var shipBounds = Bounds(ship, "ShipBounds", new Vector3(2f, 1.5f, 0f), new Vector3(10f, 4f, 6f));
+            var roomBounds = Bounds(ship, "ShipInnerRoomBounds", new Vector3(2f, 1f, 0f), new Vector3(8f, 3f, 4f));
             Make<HUDManager>();
             // Unity fills a component's fields before it wakes up.
             var roundObject = new GameObject("StartOfRound");
@@ -49,6 +54,9 @@ public static class GameScenes
             var round = roundObject.AddComponent<StartOfRound>();
             round.elevatorTransform = ship.transform;
             round.spectateCamera = new GameObject("SpectateCamera").AddComponent<Camera>();
+            (round.shipBounds, round.shipInnerRoomBounds) = (shipBounds, roomBounds);
+            round.levels = Moons.Select(m => { var level = ScriptableObject.CreateInstance<SelectableLevel>(); level.sceneName = m; return level; }).ToArray();
+            round.currentLevel = round.levels[0];
             roundObject.SetActive(true);
             Make<RoundManager>();
             Make<Terminal>();
@@ -76,6 +84,7 @@ public static class GameScenes
                 var body = new GameObject(i == 0 ? "Player" : "Player (" + i + ")");
                 body.layer = 3;
                 body.tag = "Player";
+                body.AddComponent<NetworkObject>();
                 var player = body.AddComponent<PlayerControllerB>();
                 player.playerClientId = (ulong)i;
                 player.playerUsername = "Player #" + i;
@@ -83,6 +92,27 @@ public static class GameScenes
                 round.allPlayerScripts[i] = player;
             }
         };
+
+        // A moon: its ground (top at y 0) and, but for the Company's, the item dropship's container 30 m
+        // from the ship, with its landing spot and the dropship high above it.
+        foreach (string moon in Moons)
+        {
+            SceneManager.SceneContents[moon] = () =>
+            {
+                var ground = new GameObject("Ground") { layer = 8, tag = "Concrete" }.AddComponent<BoxCollider>();
+                (ground.center, ground.size) = (new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
+                if (moon == "CompanyBuilding") return;
+                var container = new GameObject("ItemShipAnimContainer");
+                container.transform.position = new Vector3(30f, 0f, 0f);
+                var landing = new GameObject("ItemShipLandingPosition").transform;
+                landing.SetParent(container.transform, false);
+                landing.localPosition = new Vector3(0f, 1f, 0f);
+                var itemShip = container.transform.Part<NavMeshObstacle>("ItemShip");
+                itemShip.transform.localPosition = new Vector3(0f, 40f, 0f);
+                itemShip.size = new Vector3(4f, 3f, 6f);
+                itemShip.gameObject.AddComponent<ItemDropship>();
+            };
+        }
 
         SceneUtility.BuildScenePaths = new List<string>
         {
@@ -93,7 +123,17 @@ public static class GameScenes
             "Assets/Scenes/Level1Experimentation.unity",
             "Assets/Scenes/Level2Assurance.unity",
             "Assets/Scenes/Level3Vow.unity",
+            "Assets/Scenes/CompanyBuilding.unity",
         };
+    }
+
+    private static readonly string[] Moons = { "Level1Experimentation", "Level2Assurance", "Level3Vow", "CompanyBuilding" };
+
+    private static Collider Bounds(GameObject ship, string name, Vector3 center, Vector3 size)
+    {
+        var box = ship.transform.Part<BoxCollider>(name);
+        (box.center, box.size, box.isTrigger) = (center, size, true);
+        return box;
     }
 
     // The jetpack, its prefab (with its smoke trail) kept out of the scenes like every item's.

@@ -8,6 +8,7 @@ using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 
 public class StartOfRound : NetworkBehaviour
 {
@@ -23,6 +24,8 @@ public class StartOfRound : NetworkBehaviour
     public Collider shipBounds;
     public Collider shipInnerRoomBounds;
     public Camera spectateCamera;
+    public SelectableLevel[] levels = new SelectableLevel[0];
+    public SelectableLevel currentLevel;
     // Default (0), Room (8) and Colliders (11).
     public int collidersAndRoomMaskAndDefault = (1 << 0) | (1 << 8) | (1 << 11);
 
@@ -74,6 +77,8 @@ public class StartOfRound : NetworkBehaviour
         if (!ClientPlayerList.ContainsKey(clientId) && seat >= 0)
         {
             OnPlayerConnectedClientRpc(clientId, seat);
+            // The player's body is the network object of the client in that seat.
+            allPlayerObjects[seat].GetComponent<NetworkObject>()?.ChangeOwnership(clientId);
         }
     }
 
@@ -127,7 +132,8 @@ public class StartOfRound : NetworkBehaviour
         p.isPlayerControlled = false;
     }
 
-    // Lands on the moon at once: the level is generated and the ship is down.
+    // Lands on the current moon at once: its scene loads beside the ship's, the level is generated
+    // and the ship is down.
     public void StartGame()
     {
         if (!inShipPhase)
@@ -141,6 +147,10 @@ public class StartOfRound : NetworkBehaviour
         if (TimeOfDay.Instance != null)
         {
             TimeOfDay.Instance.currentDayTime = 0f;
+        }
+        if (currentLevel != null)
+        {
+            SceneManager.LoadScene(currentLevel.sceneName, LoadSceneMode.Additive);
         }
         if (RoundManager.Instance != null)
         {
@@ -174,12 +184,17 @@ public class StartOfRound : NetworkBehaviour
         StartCoroutine(TakeOff());
     }
 
+    // Once the ship is back in orbit the moon's scene unloads.
     private IEnumerator TakeOff()
     {
         yield return new WaitForSeconds(takeoffTime);
         shipIsLeaving = false;
         inShipPhase = true;
         allPlayersDead = false;
+        if (currentLevel != null)
+        {
+            SceneManager.UnloadSceneAsync(currentLevel.sceneName);
+        }
     }
 
     public void SetPlayerObjectExtrapolate(bool enable)
@@ -189,6 +204,12 @@ public class StartOfRound : NetworkBehaviour
     public void SetSpectateCameraToGameOverMode(bool enableGameOver, PlayerControllerB localPlayer = null)
     {
     }
+}
+
+// A moon the ship can land on, held by a scene in the build.
+public class SelectableLevel : ScriptableObject
+{
+    public string sceneName;
 }
 
 public class RoundManager : NetworkBehaviour

@@ -232,6 +232,12 @@ namespace GameNetcodeStuff
             isPlayerControlled = false;
             health = 0;
             externalForces = Vector3.zero;
+            // The owner's own screen turns to spectating.
+            if (IsOwner)
+            {
+                hasBegunSpectating = true;
+                if (HUDManager.Instance != null) HUDManager.Instance.spectatorTipText.text = "Spectating";
+            }
             var round = StartOfRound.Instance;
             if (round == null)
             {

@@ -1,5 +1,6 @@
 // Stand-in for Unity's scene management: loaded scenes with names and paths, the build list,
-// LoadScene creating a scene's contents (registered by the game stand-in) and firing sceneLoaded.
+// LoadScene creating a scene's contents (registered by the game stand-in) and firing sceneLoaded,
+// unloading a scene with its objects.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -63,6 +64,14 @@ namespace UnityEngine.SceneManagement
             try { if (SceneContents.TryGetValue(data.name, out Action build)) build(); }
             finally { if (mode == LoadSceneMode.Additive) _active = before; }
             sceneLoaded?.Invoke(new Scene(data), mode);
+        }
+
+        public static AsyncOperation UnloadSceneAsync(string sceneName)
+        {
+            SceneData data = Loaded.FirstOrDefault(s => s.name == sceneName);
+            if (data == null) return null;
+            Unload(data);
+            return new AsyncOperation { isDone = true };
         }
 
         private static void Unload(SceneData data)
