@@ -61,7 +61,12 @@ public class LateJoinTests : IDisposable
         Assert.True(dropship.shipLanded && dropship.shipDoorsOpened);
         Assert.False(hud.dialogueBoxAnimator.GetBool("Open"));   // shown once on each peer: none for the second waiter
         var spots = new[] { Player(1), Player(2) }.Select(p => p.transform.position).ToArray();
-        Assert.All(new[] { Player(1), Player(2) }, p => Assert.False(p.isPlayerDead || p.isInElevator));
+        // Revived on every peer, and on its own client it stops spectating.
+        Assert.All(new[] { Player(1), Player(2) }, p => Assert.False(p.isPlayerDead || p.isInElevator || p.hasBegunSpectating));
+        Assert.Equal("", hud.spectatorTipText.text);
+        Assert.Equal(3, Round.livingPlayers);
+        second.SetSingleton();   // and on the other joiner's
+        Assert.Equal(3, Round.livingPlayers);
         // Fanned 35 degrees apart 5 m from the landing spot, on its side towards the ship, on the ground.
         var landing = new Vector3(30f, 0.1f, 0f);
         Assert.All(spots, s => Assert.True(Math.Abs(Vector3.Distance(landing, s) - 5f) < 0.01f && s.x < 30f && Math.Abs(s.y - 0.1f) < 0.01f, s.ToString()));

@@ -34,7 +34,9 @@ public class StartOfRound : NetworkBehaviour
     public bool shipIsLeaving;
     public bool hangarDoorsClosed;
     public bool allPlayersDead;
-    public int livingPlayers;
+    // Each peer counts its own; what the game's RPCs do changes every peer's count.
+    internal readonly PerPeer<int> living = new PerPeer<int>();
+    public int livingPlayers { get => living.Value; set => living.Value = value; }
     public float takeoffTime = 8f;
 
     public void Awake()
@@ -101,10 +103,10 @@ public class StartOfRound : NetworkBehaviour
         p.playerClientId = (ulong)assignedPlayerObjectId;
         if (!p.isPlayerControlled || p.isPlayerDead)
         {
-            livingPlayers++;
+            living.All(n => n + 1);
         }
         p.isPlayerControlled = true;
-        p.isPlayerDead = false;
+        p.dead.All(_ => false);
         p.health = 100;
         if (assignedPlayerObjectId < playerSpawnPositions.Length && playerSpawnPositions[assignedPlayerObjectId] != null)
         {
@@ -127,7 +129,7 @@ public class StartOfRound : NetworkBehaviour
         var p = allPlayerScripts[playerObjectNumber];
         if (p.isPlayerControlled && !p.isPlayerDead)
         {
-            livingPlayers = Mathf.Max(0, livingPlayers - 1);
+            living.All(n => Mathf.Max(0, n - 1));
         }
         p.isPlayerControlled = false;
     }
@@ -143,7 +145,8 @@ public class StartOfRound : NetworkBehaviour
         inShipPhase = false;
         shipIsLeaving = false;
         allPlayersDead = false;
-        livingPlayers = allPlayerScripts.Count(p => p != null && p.isPlayerControlled && !p.isPlayerDead);
+        int alive = allPlayerScripts.Count(p => p != null && p.isPlayerControlled && !p.isPlayerDead);
+        living.All(_ => alive);
         if (TimeOfDay.Instance != null)
         {
             TimeOfDay.Instance.currentDayTime = 0f;

@@ -1,6 +1,8 @@
 // Stand-in for the game's player: health, death, stamina, looking, jumping and the state the
 // game keeps on each player. Plain behaviour.
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -21,7 +23,9 @@ namespace GameNetcodeStuff
         public string playerUsername = "Player";
         public ulong playerClientId;
         public int health = 100;
-        public bool isPlayerDead;
+        // Each peer's machine keeps its own copy; the game's death RPC sets them all.
+        internal readonly PerPeer<bool> dead = new PerPeer<bool>();
+        public bool isPlayerDead { get => dead.Value; set => dead.Value = value; }
         public bool isPlayerControlled;
         public bool criticallyInjured;
         public bool hasBeenCriticallyInjured;
@@ -228,7 +232,7 @@ namespace GameNetcodeStuff
             {
                 return;
             }
-            isPlayerDead = true;
+            dead.All(_ => true);
             isPlayerControlled = false;
             health = 0;
             externalForces = Vector3.zero;
@@ -243,7 +247,7 @@ namespace GameNetcodeStuff
             {
                 return;
             }
-            round.livingPlayers = Mathf.Max(0, round.livingPlayers - 1);
+            round.living.All(n => Mathf.Max(0, n - 1));
             if (round.livingPlayers == 0)
             {
                 round.allPlayersDead = true;
@@ -341,5 +345,33 @@ namespace GameNetcodeStuff
         public void UpdateSpecialAnimationValue(bool specialAnimation, short yVal = 0, float timed = 0f, bool climbingLadder = false)
         {
         }
+    }
+}
+
+// What each peer's machine keeps its own copy of, while the peers in this process share one world:
+// read and set as the current peer (NetworkManager.Singleton), the host and no session using one
+// common copy; what the game sends to every machine changes them all (All).
+internal sealed class PerPeer<T>
+{
+    private readonly Dictionary<NetworkManager, T> copies = new Dictionary<NetworkManager, T>(ReferenceEqualityComparer.Instance);
+    private T common;
+
+    private static NetworkManager Client => NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening && !NetworkManager.Singleton.IsServer ? NetworkManager.Singleton : null;
+
+    public T Value
+    {
+        get => Client != null && copies.TryGetValue(Client, out T copy) ? copy : common;
+        set
+        {
+            if (Client != null) copies[Client] = value;
+            else common = value;
+        }
+    }
+
+    public void All(Func<T, T> change)
+    {
+        foreach (var peer in UnityEngine.Object.FindObjectsOfType<NetworkManager>())
+            if (peer.IsListening && !peer.IsServer) copies[peer] = change(copies.TryGetValue(peer, out T copy) ? copy : common);
+        common = change(common);
     }
 }
