@@ -155,7 +155,7 @@ namespace GeneralModFixes.Fixes
             // first frame starts 3 loads and a new one starts as each finishes.
             while (next < files.Count || running.Count > 0)
             {
-                if (SuitsAlreadyAdded()) break; // More Suits got there first, nothing left to gain
+                if (SuitsAlreadyAdded()) { foreach (var r in running) ((IDisposable)r).Dispose(); break; } // More Suits got there first, nothing left to gain
 
                 while (running.Count < Parallel && next < files.Count)
                     running.Add(LoadOne(files[next++]));
@@ -182,13 +182,13 @@ namespace GeneralModFixes.Fixes
             try { req = UnityEngine.Networking.UnityWebRequestTexture.GetTexture(new Uri(path).AbsoluteUri, nonReadable: true); }
             catch { yield break; }
 
-            var op = req.SendWebRequest();
-            while (!op.isDone || !hash.IsCompleted) yield return null;
-
             try
             {
-                // A yield break inside this try still runs the finally, so the request is disposed
-                // on every exit after it was created.
+                var op = req.SendWebRequest();
+                while (!op.isDone || !hash.IsCompleted) yield return null;
+
+                // A yield break inside this try, or Preload disposing this loader while it waits,
+                // still runs the finally, so the request is disposed on every exit after it was created.
                 if (req.result != UnityEngine.Networking.UnityWebRequest.Result.Success || hash.IsFaulted) yield break;
                 var tex = UnityEngine.Networking.DownloadHandlerTexture.GetContent(req);
                 if (tex == null) yield break;

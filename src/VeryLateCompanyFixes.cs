@@ -558,8 +558,8 @@ internal sealed class VeryLateCompanyFixes : Fix
         try
         {
             // The ClientRpc's generated code checks __rpc_exec_stage to choose between sending and
-            // running its body. The old value is put back in finally, even if the body throws.
-            _rpcStage.SetValue(round, Enum.ToObject(_rpcStage.FieldType, 1));
+            // running its body (2, the client stage). The old value is put back in finally, even if the body throws.
+            _rpcStage.SetValue(round, Enum.ToObject(_rpcStage.FieldType, 2));
             method.Invoke(round, null);
         }
         finally

@@ -41,7 +41,7 @@ namespace GeneralModFixes.Fixes
 
         private static readonly List<Tag> GrandDoorwayTags = new List<Tag>
         {
-            new Tag(7770), new Tag(7771), new Tag(7772), new Tag(7763), new Tag(7774),
+            new Tag(7770), new Tag(7771), new Tag(7772), new Tag(7773), new Tag(7774),
         };
 
         public override void Install(Harmony h)

@@ -97,6 +97,7 @@ public class ModLoadTests
         Assert.True(Joins(none, new[] { 7770 }, none, new[] { 7770, 5 }));
         Assert.False(Joins(none, new[] { 7770 }, none, new[] { 7771 }));
         Assert.False(Joins(none, new[] { 7770, 7774 }, none, new[] { 7770 }));
+        Assert.False(Joins(none, new[] { 7773 }, none, new[] { 7770 }));
         Assert.True(Joins(none, new[] { 5 }, none, none));
         Assert.True(Joins(none, none, none, new[] { 7770 }));
     }

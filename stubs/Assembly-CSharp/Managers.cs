@@ -268,11 +268,11 @@ public class RoundManager : NetworkBehaviour
         }
     }
 
-    // A client rpc's body runs when it arrives (the execute stage) or on the host, which is a
+    // A client rpc's body runs when it arrives (the client stage) or on the host, which is a
     // client too.
     private bool ClientRpcRunsHere()
     {
-        return __rpc_exec_stage == __RpcExecStage.Execute || IsServer;
+        return __rpc_exec_stage == __RpcExecStage.Client || IsServer;
     }
 
     private void SetPower(bool on)

@@ -267,8 +267,9 @@ namespace Unity.Netcode
 
     public abstract class NetworkBehaviour : MonoBehaviour
     {
-        // What a generated RPC does when called: send it, or run its body here.
-        public enum __RpcExecStage { None = 0, Execute = 1, Send = 2 }
+        // Where a generated RPC call stands: None when called (send it), Server when a server rpc
+        // arrives, Client when a client rpc arrives (run its body), as in the game's Netcode.
+        public enum __RpcExecStage { None = 0, Server = 1, Client = 2 }
         public __RpcExecStage __rpc_exec_stage;
 
         public NetworkManager NetworkManager => NetworkManager.Singleton;
