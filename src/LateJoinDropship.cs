@@ -61,7 +61,7 @@ namespace GeneralModFixes.Fixes
         public override void Install(Harmony h)
         {
             Instance = this;
-            if (!Chainloader.PluginInfos.ContainsKey("VeryLateCompany")) { Skip("VeryLateCompany not installed"); return; }
+            if (!Chainloader.PluginInfos.ContainsKey(VeryLateCompanyFixes.Guid)) { Skip("VeryLateCompany not installed"); return; }
             _landShip = AccessTools.Method(typeof(ItemDropship), "LandShipOnServer");
             _deliverVehicle = AccessTools.Method(typeof(ItemDropship), "DeliverVehicleOnServer");
             // The vehicle method is optional; landing the ship is required.

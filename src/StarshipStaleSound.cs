@@ -34,8 +34,8 @@ internal sealed class StarshipStaleSound : Fix
                 if (m.IsStatic || m.ReturnType != typeof(void)) continue;
                 var ps = m.GetParameters();
                 if (ps.Length != 1 || ps[0].ParameterType != typeof(bool)) continue;
-                // 800 equals Priority.First, so this guard runs before normal-priority prefixes.
-                h.Patch(m, prefix: new HarmonyMethod(typeof(StarshipStaleSound), nameof(Guard)) { priority = 800 });
+                // Priority.First runs this guard before normal-priority prefixes.
+                h.Patch(m, prefix: new HarmonyMethod(typeof(StarshipStaleSound), nameof(Guard)) { priority = Priority.First });
                 patched++;
             }
         }

@@ -83,7 +83,7 @@ internal sealed class StartupErrorIsolation : Fix
             {
                 var m = patch.PatchMethod;
                 if (m == null
-                    || patch.owner == "gardero.OptionalFixesAndAddons"
+                    || patch.owner == Plugin.Guid
                     || patch.owner == h.Id
                     || !done.Add(m))
                 {

@@ -504,8 +504,8 @@ internal sealed class VeryLateCompanyFixes : Fix
     {
         try
         {
-            // Only messages from the host are applied; the server's client id is 0 in Netcode.
-            if (sender != 0)
+            // Only messages from the host are applied.
+            if (sender != NetworkManager.ServerClientId)
             {
                 return;
             }

@@ -12,12 +12,11 @@ namespace GeneralModFixes
 {
     // Loaded before the main plugin, so it can look at other mods as they load and adjust them
     // before they start up.
-    [BepInPlugin(Guid, "Optional Fixes & Addons (early)", "1.0.4")]
+    [BepInPlugin(Guid, "Optional Fixes & Addons (early)", Plugin.Version)]
     public sealed class EarlyPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Plugin.cs declares a soft dependency on this exact string, so it must stay in step with
-        /// that attribute for this plugin to load first.
+        /// Plugin.cs declares a soft dependency on this GUID, so this plugin loads first.
         /// </summary>
         public const string Guid = "0.gardero.OptionalFixesAndAddons.Early";
 

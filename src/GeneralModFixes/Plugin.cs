@@ -18,7 +18,7 @@ namespace GeneralModFixes
     /// requiring it.
     /// </summary>
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("0.gardero.OptionalFixesAndAddons.Early", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EarlyPlugin.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "gardero.OptionalFixesAndAddons";

@@ -613,9 +613,9 @@ namespace GeneralModFixes.Fixes.Jailbird
             // Set every frame. The dash moves the holder through external forces, not through the
             // holder's own speed.
             _user.externalForces = look * speed;
-            // Flag 1 is CollisionFlags.Sides, a sideways bump. The first 0.1 s is ignored so
-            // contact at the start does not end the dash at once.
-            bool walled = ((int)_user.thisController.collisionFlags & 1) != 0 && _stateTime > 0.1f;
+            // A sideways bump. The first 0.1 s is ignored so contact at the start does not end the
+            // dash at once.
+            bool walled = (_user.thisController.collisionFlags & CollisionFlags.Sides) != 0 && _stateTime > 0.1f;
             if (walled)
             {
                 if (_struck)
