@@ -652,8 +652,8 @@ namespace GeneralModFixes.Fixes.Jailbird
             other = null;
             wall = false;
             foreach (RaycastHit h in Physics.SphereCastAll(cam.position + Vector3.down * 0.4f, 0.6f, dir,
-                SmallEnemyM1Damage, HitMask, QueryTriggerInteraction.Collide)
-                .Concat(BodySweep(dir, SmallEnemyM1Damage, 0.45f)).OrderBy(h => h.distance))
+                1.4f, HitMask, QueryTriggerInteraction.Collide)
+                .Concat(BodySweep(dir, 1.4f, 0.45f)).OrderBy(h => h.distance))
             {
                 int layer = h.transform.gameObject.layer;
                 if (layer == 8 || layer == 11)
@@ -1024,7 +1024,7 @@ namespace GeneralModFixes.Fixes.Jailbird
                     }
                 }
             }
-            return p.ItemOnlySlot == item ? M1PlayerDamage : -1;
+            return p.ItemOnlySlot == item ? 50 : -1;
         }
 
         // Damages another player through the game's own rpc and knocks them back. Not the
