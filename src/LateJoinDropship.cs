@@ -315,18 +315,18 @@ namespace GeneralModFixes.Fixes
             // Examples: half 3 gives reach 5; half 20 is clamped to 15, giving 17; half 0.5 is
             // raised to 2, giving 4.
             float reach = Mathf.Clamp(half, 2f, 15f) + 2f;
-            var away = StartOfRound.Instance.elevatorTransform.position - center;
-            away.y = 0;
+            var toShip = StartOfRound.Instance.elevatorTransform.position - center;
+            toShip.y = 0;
             // If the dropship sits on the main ship's horizontal position, use a fixed direction
             // so Normalize has something to work with.
-            if (away.sqrMagnitude < 0.01f) away = Vector3.forward;
-            away.Normalize();
+            if (toShip.sqrMagnitude < 0.01f) toShip = Vector3.forward;
+            toShip.Normalize();
 
             for (int i = 0; i < count; i++)
             {
-                // Spots fan out 35° apart around the away direction. For 3 players that is -35°,
+                // Spots fan out 35° apart around the direction to the ship. For 3 players that is -35°,
                 // 0°, 35°; for 2 players, -17.5° and 17.5°.
-                var probe = center + Quaternion.Euler(0, (i - (count - 1) * 0.5f) * 35f, 0) * away * reach;
+                var probe = center + Quaternion.Euler(0, (i - (count - 1) * 0.5f) * 35f, 0) * toShip * reach;
                 // Snap to the navmesh within 5 units. Failing that, raycast down from 10 above
                 // over 30 units. If both miss, the raw probe is used.
                 if (NavMesh.SamplePosition(probe, out var hit, 5f, NavMesh.AllAreas))

@@ -31,7 +31,7 @@ namespace GeneralModFixes.Fixes
         /// <summary>
         /// Likewise, only the two-bool Apply overload is redirected.
         /// </summary>
-        static readonly MethodInfo Apply2 = AccessTools.Method(typeof(Texture2D), nameof(Texture2D.Apply), new[] { typeof(bool), typeof(bool) });
+        static readonly MethodInfo Apply = AccessTools.Method(typeof(Texture2D), nameof(Texture2D.Apply), new[] { typeof(bool), typeof(bool) });
 
         static FieldInfo _suitsAdded;
 
@@ -114,7 +114,7 @@ namespace GeneralModFixes.Fixes
                 // new one.
                 if (i.operand is MethodInfo m && m == LoadImage)
                     yield return new CodeInstruction(OpCodes.Call, load) { labels = i.labels, blocks = i.blocks };
-                else if (i.operand is MethodInfo m2 && m2 == Apply2)
+                else if (i.operand is MethodInfo m2 && m2 == Apply)
                     yield return new CodeInstruction(OpCodes.Call, apply) { labels = i.labels, blocks = i.blocks };
                 else
                     yield return i;

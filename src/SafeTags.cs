@@ -18,7 +18,7 @@ internal static class SafeTags
     static readonly MethodInfo CCompare = AccessTools.Method(typeof(UnityEngine.Component), nameof(UnityEngine.Component.CompareTag), new[] { typeof(string) });
     static readonly MethodInfo FindAll = AccessTools.Method(typeof(UnityEngine.GameObject), nameof(UnityEngine.GameObject.FindGameObjectsWithTag), new[] { typeof(string) });
     static readonly MethodInfo FindOne = AccessTools.Method(typeof(UnityEngine.GameObject), nameof(UnityEngine.GameObject.FindGameObjectWithTag), new[] { typeof(string) });
-    static readonly MethodInfo FindOne2 = AccessTools.Method(typeof(UnityEngine.GameObject), "FindWithTag", new[] { typeof(string) });
+    static readonly MethodInfo FindWithTag = AccessTools.Method(typeof(UnityEngine.GameObject), "FindWithTag", new[] { typeof(string) });
 
     private static Dictionary<MethodInfo, MethodInfo> _map;
 
@@ -44,7 +44,7 @@ internal static class SafeTags
         [CCompare] = AccessTools.Method(typeof(SafeTags), nameof(CompareC)),
         [FindAll] = AccessTools.Method(typeof(SafeTags), nameof(FindAllWith)),
         [FindOne] = AccessTools.Method(typeof(SafeTags), nameof(FindOneWith)),
-        [FindOne2] = AccessTools.Method(typeof(SafeTags), nameof(FindOneWith)),
+        [FindWithTag] = AccessTools.Method(typeof(SafeTags), nameof(FindOneWith)),
     };
 
     public static bool IsTagCall(MethodInfo m) => m != null && Map.ContainsKey(m);

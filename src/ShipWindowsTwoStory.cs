@@ -56,8 +56,8 @@ internal sealed class ShipWindowsTwoStory : Fix
         // Without the build method there is nothing to hold back, so the fix stays off.
         if (_create == null) { Skip("ShipWindows changed how it builds windows"); return; }
 
-        var up = Harmony.GetPatchInfo(AccessTools.Method(typeof(StartOfRound), "Awake"));
-        var setups = up?.Postfixes.Concat(up.Prefixes)
+        var onRoundAwake = Harmony.GetPatchInfo(AccessTools.Method(typeof(StartOfRound), "Awake"));
+        var setups = onRoundAwake?.Postfixes.Concat(onRoundAwake.Prefixes)
             .Where(p => p.owner == TwoStoryGuid)
             .Select(p => p.PatchMethod)
             .ToList();
@@ -197,11 +197,11 @@ internal sealed class ShipWindowsTwoStory : Fix
     // Removes every 2 Story Ship patch on ShipWindows' methods.
     private static void RemoveHooks(Assembly twoStory)
     {
-        var ownerAsmeta = Util.PluginAssembly(WindowsGuid);
-        if (ownerAsmeta == null) return;
+        var windowsAssembly = Util.PluginAssembly(WindowsGuid);
+        if (windowsAssembly == null) return;
         foreach (var m in Harmony.GetAllPatchedMethods().ToList())
         {
-            if (m.DeclaringType == null || m.DeclaringType.Assembly != ownerAsmeta) continue;
+            if (m.DeclaringType == null || m.DeclaringType.Assembly != windowsAssembly) continue;
             var info = Harmony.GetPatchInfo(m);
             if (info == null) continue;
             foreach (var p in info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers).ToList())
@@ -232,19 +232,19 @@ internal sealed class ShipWindowsTwoStory : Fix
             if (__exception == null && (mgr == null || mgr.GetValue(null) != null)) return null;
 
             var sor = StartOfRound.Instance;
-            var second = sor != null && sor.elevatorTransform != null ? sor.elevatorTransform.Find("ShipInside") : null;
+            var shipInside = sor != null && sor.elevatorTransform != null ? sor.elevatorTransform.Find("ShipInside") : null;
             // Without ShipInside there is nothing to restore, and the original exception is passed
             // on.
-            if (second == null) return __exception;
+            if (shipInside == null) return __exception;
 
             // Undo the cut ship and turn the full floor and collider back on.
-            var split = second.Find("DecapitatedShip");
+            var split = shipInside.Find("DecapitatedShip");
             // Unity destroys the object at the end of the frame, so it can still be found until
             // then.
             if (split != null) UnityEngine.Object.Destroy(split.gameObject);
-            var floor = second.GetComponent<MeshRenderer>();
+            var floor = shipInside.GetComponent<MeshRenderer>();
             if (floor != null) floor.enabled = true;
-            var wallCollider = second.GetComponent<MeshCollider>();
+            var wallCollider = shipInside.GetComponent<MeshCollider>();
             if (wallCollider != null) wallCollider.enabled = true;
 
             DiagnosticsTelemetry.ShipFloorRestored = true;

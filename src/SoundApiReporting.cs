@@ -24,11 +24,11 @@ internal sealed class SoundApiReporting : Fix
         if (ReportIsOn()) { Skip("the sound report is turned on"); return; }
 
         var floor = AccessTools.Method(typeof(RoundManager), "GenerateNewFloor");
-        var post = floor != null ? Harmony.GetPatchInfo(floor) : null;
+        var patches = floor != null ? Harmony.GetPatchInfo(floor) : null;
         int removed = 0;
-        if (post != null)
+        if (patches != null)
         {
-            foreach (var p in post.Postfixes)
+            foreach (var p in patches.Postfixes)
             {
                 var m = p.PatchMethod;
                 // Only the postfix named Reporting from SoundAPI's own assembly is removed. Other

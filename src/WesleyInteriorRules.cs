@@ -93,11 +93,11 @@ namespace GeneralModFixes.Fixes
 
                 // Tile tags are checked in one direction only, previous to next, so a CatRoom tile
                 // leading to a NormRoom tile is not denied here.
-                bool yes = (prefab.Tags.HasTag(NormRoom) && next.Tags.HasTag(CatRoom))
+                bool deny = (prefab.Tags.HasTag(NormRoom) && next.Tags.HasTag(CatRoom))
                            || (prefab.Tags.HasTag(DungRoom) && next.Tags.HasTag(DungTransRoom))
                            || (doorway.Tags.HasTag(Hall) && nextDoorway.Tags.HasTag(Hall));
 
-                return yes ? DunGen.TileConnectionRule.ConnectionResult.Deny : DunGen.TileConnectionRule.ConnectionResult.Passthrough;
+                return deny ? DunGen.TileConnectionRule.ConnectionResult.Deny : DunGen.TileConnectionRule.ConnectionResult.Passthrough;
             }
 
             // a doorway carrying any of the grand-door tags only connects to a doorway carrying the same tag

@@ -70,7 +70,7 @@ namespace GeneralModFixes.Fixes.Jailbird
 
             // Hurt only learns for classes the table doesn't match, so this overrides nothing but
             // the Unknown fallback.
-            if (Learned.TryGetValue(t, out var seenHim)) return seenHim;
+            if (Learned.TryGetValue(t, out var learned)) return learned;
 
             if (Cache.TryGetValue(t, out var known)) return known;
             float v = Unknown;

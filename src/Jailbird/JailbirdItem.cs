@@ -379,7 +379,7 @@ namespace GeneralModFixes.Fixes.Jailbird
             bool weakened = Time.time < _m1WeakUntil;
             CleanHitCounts();
             int surface = -1;
-            Vector3 shoveShove = Flat(cam.forward);
+            Vector3 shove = Flat(cam.forward);
             foreach (RaycastHit h in hits)
             {
                 int layer = h.transform.gameObject.layer;
@@ -406,7 +406,7 @@ namespace GeneralModFixes.Fixes.Jailbird
                 try
                 {
                     EnemyAICollisionDetect detect = h.transform.GetComponent<EnemyAICollisionDetect>();
-                    PlayerControllerB grabbed = h.transform.GetComponent<PlayerControllerB>();
+                    PlayerControllerB playerHit = h.transform.GetComponent<PlayerControllerB>();
                     if (detect != null)
                     {
                         EnemyAI enemy = detect.mainScript;
@@ -417,15 +417,15 @@ namespace GeneralModFixes.Fixes.Jailbird
                             continue;
                         }
                         int enemyId = enemy.GetInstanceID();
-                        M1HitsOn.TryGetValue(enemyId, out int theyHaveHeldNo);
+                        M1HitsOn.TryGetValue(enemyId, out int earlierHits);
                         // After M1HitsBeforeWeak landed swings on one enemy, the 4th and later
                         // swings are weakened. The count grows only on landed hits, and it also
                         // sets the knockback.
-                        bool thisOne = theyHaveHeldNo >= M1HitsBeforeWeak;
-                        if (other.Hit(M1Force(enemy, enemyId, thisOne || weakened), cam.forward, _user, true, 1))
+                        bool pastLimit = earlierHits >= M1HitsBeforeWeak;
+                        if (other.Hit(M1Force(enemy, enemyId, pastLimit || weakened), cam.forward, _user, true, 1))
                         {
                             struck = true;
-                            if (thisOne || weakened)
+                            if (pastLimit || weakened)
                             {
                                 onWeak = true;
                             }
@@ -433,19 +433,19 @@ namespace GeneralModFixes.Fixes.Jailbird
                             {
                                 onResist = true;
                             }
-                            M1HitsOn[enemyId] = theyHaveHeldNo + 1;
-                            JailbirdNet.KnockEnemy(enemy, shoveShove * EnemyDanger.M1Knockback(enemy, theyHaveHeldNo), _user);
+                            M1HitsOn[enemyId] = earlierHits + 1;
+                            JailbirdNet.KnockEnemy(enemy, shove * EnemyDanger.M1Knockback(enemy, earlierHits), _user);
                         }
                     }
-                    else if (grabbed != null)
+                    else if (playerHit != null)
                     {
                         // Only the first living player in the sweep is hit.
-                        if (struckPlayer || grabbed.isPlayerDead)
+                        if (struckPlayer || playerHit.isPlayerDead)
                         {
                             continue;
                         }
                         struckPlayer = true;
-                        if (HitPlayer(grabbed, M1PlayerDamage, shoveShove * M1Knock))
+                        if (HitPlayer(playerHit, M1PlayerDamage, shove * M1Knock))
                         {
                             struck = true;
                             if (weakened)
@@ -685,15 +685,15 @@ namespace GeneralModFixes.Fixes.Jailbird
                     other = otherHit;
                     return true;
                 }
-                PlayerControllerB grab = h.transform.GetComponent<PlayerControllerB>();
-                if (grab != null)
+                PlayerControllerB playerHit = h.transform.GetComponent<PlayerControllerB>();
+                if (playerHit != null)
                 {
-                    if (grab.isPlayerDead)
+                    if (playerHit.isPlayerDead)
                     {
                         continue;
                     }
                     found = h;
-                    player = grab;
+                    player = playerHit;
                     return true;
                 }
                 // Anything else hittable on the way takes one hit and the dash goes on.
