@@ -18,7 +18,7 @@ namespace GeneralModFixes.Fixes
         /// Returns a snapshot, so callers can modify it. With no NetworkManager it is empty.
         /// </summary>
         public static IEnumerable<ulong> ConnectedClientsList(this StartOfRound a) =>
-            NetworkManager.Singleton != null ? (IEnumerable<ulong>)NetworkManager.Singleton.ConnectedClientsIds.ToList() : new List<ulong>();
+            NetworkManager.Singleton != null ? NetworkManager.Singleton.ConnectedClientsIds.ToList() : new List<ulong>();
     }
 
     internal sealed class LateJoinDropship : Fix
@@ -396,8 +396,7 @@ namespace GeneralModFixes.Fixes
             if (ids.Count == 0 || _registered == null) return;
             using (var w = new FastBufferWriter(32, Unity.Collections.Allocator.Temp))
             {
-                byte e = (byte)ev;
-                w.WriteValueSafe(e);
+                w.WriteValueSafe((byte)ev);
                 w.WriteValueSafe(idx);
                 w.WriteValueSafe(at);
                 _registered.SendNamedMessage(Msg, ids, w, NetworkDelivery.Reliable);

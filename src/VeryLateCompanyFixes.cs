@@ -476,14 +476,11 @@ internal sealed class VeryLateCompanyFixes : Fix
                 // Write order must match OnMessage's read order: power, count, then id and value
                 // pairs.
                 writer.WriteValueSafe(power);
-                int count = scrap.Count;
-                writer.WriteValueSafe(count);
+                writer.WriteValueSafe(scrap.Count);
                 foreach (var (id, value) in scrap)
                 {
-                    ulong objectId = id;
-                    int scrapValue = value;
-                    writer.WriteValueSafe(objectId);
-                    writer.WriteValueSafe(scrapValue);
+                    writer.WriteValueSafe(id);
+                    writer.WriteValueSafe(value);
                 }
                 // Fragmented delivery lets a long scrap list go out as one message.
                 _registered.SendNamedMessage(Msg, clientId, writer, NetworkDelivery.ReliableFragmentedSequenced);

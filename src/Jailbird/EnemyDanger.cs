@@ -31,9 +31,8 @@ namespace GeneralModFixes.Fixes.Jailbird
             // hits, 3 × 0.24 ≈ 0.72, which clamps to 1. A negative count acts as zero.
             float attack = Attack(e);
             // 1 + 2x^0.75, so the enemies that hit harder are knocked back further
-            float normal = Mathf.Clamp((1f + 2f * Mathf.Pow(Mathf.Clamp01(attack / 100f), Curve))
-                                       * Mathf.Pow(FalloffPerHit, Mathf.Max(0, earlierHits)), MinKnock, MaxKnock);
-            return normal;
+            return Mathf.Clamp((1f + 2f * Mathf.Pow(Mathf.Clamp01(attack / 100f), Curve))
+                               * Mathf.Pow(FalloffPerHit, Mathf.Max(0, earlierHits)), MinKnock, MaxKnock);
         }
 
         /// <summary>The enemy's max HP: the largest of its current HP, its prefab's HP and the largest

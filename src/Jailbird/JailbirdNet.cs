@@ -92,10 +92,9 @@ namespace GeneralModFixes.Fixes.Jailbird
             {
                 using (FastBufferWriter writer = new FastBufferWriter(Size, Allocator.Temp))
                 {
-                    byte e = (byte)ev;
-                    writer.WriteValueSafe(e, default(FastBufferWriter.ForPrimitives));
-                    writer.WriteValueSafe(id, default(FastBufferWriter.ForPrimitives));
-                    writer.WriteValueSafe(a, default(FastBufferWriter.ForPrimitives));
+                    writer.WriteValueSafe((byte)ev);
+                    writer.WriteValueSafe(id);
+                    writer.WriteValueSafe(a);
                     writer.WriteValueSafe(v);
                     _registered.SendNamedMessage(Msg, to, writer, NetworkDelivery.Reliable);
                 }
@@ -172,9 +171,9 @@ namespace GeneralModFixes.Fixes.Jailbird
         {
             try
             {
-                reader.ReadValueSafe(out byte raw, default(FastBufferWriter.ForPrimitives));
-                reader.ReadValueSafe(out ulong id, default(FastBufferWriter.ForPrimitives));
-                reader.ReadValueSafe(out int a, default(FastBufferWriter.ForPrimitives));
+                reader.ReadValueSafe(out byte raw);
+                reader.ReadValueSafe(out ulong id);
+                reader.ReadValueSafe(out int a);
                 reader.ReadValueSafe(out Vector3 v);
                 Ev ev = (Ev)raw;
                 NetworkManager nm = NetworkManager.Singleton;
@@ -191,7 +190,7 @@ namespace GeneralModFixes.Fixes.Jailbird
                         if (nm.IsServer)
                         {
                             JailbirdItem item = Item(id);
-                            if ((object)item != null)
+                            if (item is not null)
                             {
                                 SendTo(new[] { sender }, Ev.Charges, id, item.charges, default);
                             }
