@@ -132,8 +132,8 @@ namespace GeneralModFixes.Fixes
         {
             // Both ends are set from now: one second of full immunity inside three seconds of
             // halved damage, replacing any later end already set.
-            _immuneUntil = Time.time + 1f;
-            _resistUntil = Time.time + 3f;
+            _immuneUntil = Time.time + Jailbird.JailbirdItem.ImmuneTime;
+            _resistUntil = Time.time + Jailbird.JailbirdItem.ResistTime;
             Fixes.DiagnosticsTelemetry.JailbirdProtections++;
         }
 

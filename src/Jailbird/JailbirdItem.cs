@@ -83,7 +83,7 @@ namespace GeneralModFixes.Fixes.Jailbird
         // Damage an enemy has not been paid yet, and what is left of it between hits.
         private static readonly Dictionary<int, float> Owed = new Dictionary<int, float>();
 
-        public int charges = 5;
+        public int charges = MaxCharges;
         internal bool unstable;
         private bool _struck;
         internal const int WallDamage = 15;
@@ -629,7 +629,7 @@ namespace GeneralModFixes.Fixes.Jailbird
                 }
                 return;
             }
-            if (_stateTime >= DashTime + 1f)
+            if (_stateTime >= DashTime + DashSlowdown)
             {
                 if (_struck)
                 {

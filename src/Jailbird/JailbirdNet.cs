@@ -286,7 +286,7 @@ namespace GeneralModFixes.Fixes.Jailbird
                         JailbirdItem item = Item(id);
                         if (item != null)
                         {
-                            item.charges = Mathf.Clamp(a, 0, 5);
+                            item.charges = Mathf.Clamp(a, 0, JailbirdItem.MaxCharges);
                             item.UpdateGlow();
                         }
                         break;
